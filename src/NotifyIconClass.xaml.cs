@@ -1,0 +1,11 @@
+using System.Windows;
+
+namespace rensaRen
+{
+    public partial class NotifyIconClass : ResourceDictionary
+    {
+        public NotifyIconClass()
+        {
+        }
+    }
+}

@@ -1,0 +1,31 @@
+using System.Windows;
+using System.Windows.Controls;
+using UpdaterHelpers = rensaRen.UpdaterHelpers;
+
+namespace rensaRen.UI
+{
+    /// <summary>
+    /// Interaction logic for HtmlException.xaml
+    /// </summary>
+    public partial class HtmlException
+    {
+        public HtmlException(string htmlExceptionMessage)
+        {
+            InitializeComponent();
+            UpdaterHelpers.IsShowedHtmlExceptionMessage = true;
+            WebBrowser.NavigateToString(htmlExceptionMessage);
+        }
+
+        private void BtOk_OnClick(object sender, RoutedEventArgs e)
+        {
+            if (ChkDoNotShow.IsChecked.GetValueOrDefault())
+            {
+                UpdaterSettings.ShowHtmlExceptionMessage = false;
+                UpdaterSettings.SaveSettings();
+            }
+
+            UpdaterHelpers.IsShowedHtmlExceptionMessage = false;
+            DialogResult = true;
+        }
+    }
+}

@@ -1,0 +1,16 @@
+/*
+ * An update item for an app component; install flag set to true.
+ */
+namespace rensaRen.Updaters.UpdateItems
+{
+    public class AppUpdateItem : BaseUpdateItem
+    {
+        public AppUpdateItem() : base(true)
+        {
+        }
+
+        public string Url { get; set; }
+
+        public string Product { get; set; }
+    }
+}
