@@ -20,7 +20,6 @@ namespace rensaRen
     using mp.Core;
     using mp.Core.Relay;
     using mp.Core.TrayIconBuster;
-    using rensaRen.Cache;
     using rensaRen.Models.PluginManager;
     using rensaRen.TimeCheckers;
     using rensaRen.Utils;
@@ -105,11 +104,13 @@ namespace rensaRen
                 // update check waits on its token, and OnExit cancels it.
                 UpdaterHelpers.CancellationTokenSource = new CancellationTokenSource();
 
-                // On failure, Shutdown is requested but this method keeps running the steps below.
+                // On failure, Shutdown is requested; the return is needed because Shutdown does
+                // not stop the current method.
                 if (!Language.Initialize())
                 {
                     LocalLogger.Add("[APP] Language initialization failed - shutting down");
                     Current.Shutdown();
+                    return;
                 }
 
                 // The cache is started with a 5 minute interval and is disposed in OnExit.
@@ -132,7 +133,7 @@ namespace rensaRen
                 // Unauthorized access does not throw here, so a locked or protected file does not
                 // stop startup.
                 if (File.Exists(hWpfTaskBarNotificationDll))
-                    FileUtil.DeleteFileWithRetry(hWpfTaskBarNotificationDll, 5, 100, throwUnauthorizedAccessException: false);
+                    FileUtil.DeleteFileWithRetry(hWpfTaskBarNotificationDll, 5, 100, throwOnFailure: false);
 
                 // Перенос данных из mpcf в реестр
                 ConfigFileToRegistry();
@@ -201,9 +202,9 @@ namespace rensaRen
                 // Each helper file is deleted separately, so one that is missing does not stop the
                 // other from being removed.
                 if (File.Exists(updHelper))
-                    FileUtil.DeleteFileWithRetry(updHelper, 5, 100, throwUnauthorizedAccessException: false);
+                    FileUtil.DeleteFileWithRetry(updHelper, 5, 100, throwOnFailure: false);
                 if (File.Exists(updHelperConfig))
-                    FileUtil.DeleteFileWithRetry(updHelperConfig, 5, 100, throwUnauthorizedAccessException: false);
+                    FileUtil.DeleteFileWithRetry(updHelperConfig, 5, 100, throwOnFailure: false);
 
                 // updMsg.txt is the signal to show the localized "msg2" tip, unless quiet mode is
                 // on. The file is deleted afterwards, so the tip appears only once per update.
@@ -211,7 +212,7 @@ namespace rensaRen
                 {
                     if (!UpdaterSettings.QuietMode)
                         NotificationService.ShowTip("ModPlus", Language.GetItem("msg2"), BalloonIcon.Info);
-                    FileUtil.DeleteFileWithRetry(updMsg, 5, 100, throwUnauthorizedAccessException: false);
+                    FileUtil.DeleteFileWithRetry(updMsg, 5, 100, throwOnFailure: false);
                 }
 
                 // Running mpConfig processes in this session are closed before the configuration

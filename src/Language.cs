@@ -143,7 +143,7 @@ namespace rensaRen
         /// </summary>
         /// <param name="id">Element ID</param>
         /// <returns></returns>
-        public static string GetModPlusApiItem(string id)
+        public static string GetLanleTroApiItem(string id)
         {
             return CurrentLanguageDocument.Element("ModPlus")?
                 .Element("ModPlusAPI")?

@@ -48,7 +48,7 @@ namespace rensaRen
             }
         }
 
-        public static async Task ShowCustom(Func<UIElement> uiElementFactory, PopupAnimation animation, int? timeout)
+        public static async Task ShowCustom(Func<UIElement> uiElementFactory, PopupAnimation animation, int? timeout = null)
         {
             try
             {

@@ -302,7 +302,7 @@ public class NotifyIconViewModel : IDisposable, INotifyPropertyChanged
     /// Computed on every read and never announced through PropertyChanged, so it reflects folder
     /// access only when the binding reads it.
     /// </summary>
-    public bool IsVisibleNoAccessMessageMenuItem => !UpdaterHelpers.HasAccessToLanleTroFolder;
+    public bool IsVisibleNoAccessMessageMenuItem => !UpdaterHelpers.HasAccessToModPlusFolder;
 
     /// <summary>
     /// Recomputed on every menu opening in ResetContextMenuState.
@@ -761,7 +761,7 @@ public class NotifyIconViewModel : IDisposable, INotifyPropertyChanged
         // Check updates is enabled only when no update is running, the folder is writable and no
         // other updater window is open.
         IsEnabledCheckUpdates = !UpdaterHelpers.IsUpdatingProcess &&
-                                UpdaterHelpers.HasAccessToLanleTroFolder &&
+                                UpdaterHelpers.HasAccessToModPlusFolder &&
                                 !UpdaterHelpers.IsAnyWindowOpen();
     }
 
@@ -937,7 +937,7 @@ public class NotifyIconViewModel : IDisposable, INotifyPropertyChanged
         // The account app is extracted first, and then its file is checked; if the file is still
         // missing, the user gets an error balloon instead of an exception.
         App.ExtractUserAccountApp();
-        var fileName = System.IO.Path.Combine(UpdaterSettings.CurDir, "LanleTro User Account.exe");
+        var fileName = System.IO.Path.Combine(UpdaterSettings.CurDir, "ModPlus User Account.exe");
         if (System.IO.File.Exists(fileName))
         {
             System.Diagnostics.Process.Start(fileName);

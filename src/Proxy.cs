@@ -76,7 +76,7 @@ public static class Proxy
                 httpClientHandler.Proxy = systemWebProxy;
             }
 
-            if (httpClientHandler.Proxy.Credentials is null)
+            if (httpClientHandler.Proxy is { Credentials: null })
                 httpClientHandler.Proxy.Credentials = CredentialCache.DefaultCredentials;
         }
     }
@@ -131,7 +131,7 @@ public static class Proxy
                 webClient.Proxy = systemWebProxy;
             }
 
-            if (webClient.Proxy.Credentials is null)
+            if (webClient.Proxy is { Credentials: null })
                 webClient.Proxy.Credentials = CredentialCache.DefaultCredentials;
         }
     }

@@ -24,7 +24,7 @@ public static class RegistryData
         var addedPlugins = new HashSet<string>();
 
         // Сначала проверка нового ключа, потом проверка старого ключа, оставленного для совместимости
-        using var pluginRegistryKey = Registry.CurrentUser.OpenSubKey(@"Software\ModPlus\Plugins") ??
+        using var pluginRegistryKey = Registry.CurrentUser.OpenSubKey(@"Software\LanleTro\Plugins") ??
                                       Registry.CurrentUser.OpenSubKey(@"ModPlus\Functions");
         if (pluginRegistryKey is null)
             return addedPlugins.ToList();

@@ -38,7 +38,7 @@ namespace rensaRen
     /// <summary>
     /// Выполняет процесс обновлений
     /// </summary>
-    public class Updater
+    public partial class Updater
     {
         /// <summary>
         /// Экземпляр класса для управления обновлениями

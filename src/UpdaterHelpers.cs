@@ -244,7 +244,7 @@ namespace rensaRen
             {
                 foreach (var remotePlugin in remotePlugins)
                 {
-                    if (remotePlugin.ProductFor == Enums.ProductFor.Autocad && !hasAutocad ||
+                    if (remotePlugin.ProductFor == Enums.ProductFor.AutoCAD && !hasAutocad ||
                         remotePlugin.ProductFor == Enums.ProductFor.Revit && !hasRevit ||
                         remotePlugin.ProductFor == Enums.ProductFor.Renga && !hasRenga ||
                         remotePlugin.ProductFor == Enums.ProductFor.nanoCAD && !hasNanocad)

@@ -5,7 +5,6 @@ using System.Linq;
 using ModPlus.Helpers;
 using rensaRen.UI.Settings;
 using rensaRen.Utils;
-using rensaRen.Utils.UI;
 using rensaRen.Web.Dto;
 using Microsoft.Win32;
 
@@ -17,6 +16,7 @@ namespace rensaRen
 
         private static SettingsWindow _settingsWindow;
         private static int _updateCheckTime = DefaultUpdateCheckTime;
+        private static bool _quietMode;
         public static readonly IReadOnlyList<TimeSpan> UpdateCheckIntervals = new[]
         {
             TimeSpan.FromMinutes(30),
@@ -175,6 +175,32 @@ namespace rensaRen
         public static bool ShowNews { get; set; }
 
         /// <summary>
+        /// Тихий режим: фоновые проверки не показывают окон и уведомлений
+        /// </summary>
+        public static bool QuietMode
+        {
+            get => _quietMode;
+            set
+            {
+                if (_quietMode == value)
+                    return;
+                _quietMode = value;
+                QuietModeChanged?.Invoke(null, EventArgs.Empty);
+            }
+        }
+
+        /// <summary>
+        /// Тихий режим изменен
+        /// </summary>
+        public static event EventHandler QuietModeChanged;
+
+        /// <summary>
+        /// Тихий ли проход обновления: начатый пользователем проход тихим не бывает
+        /// </summary>
+        /// <param name="byClick">Проверка начата пользователем</param>
+        public static bool IsQuietFor(bool byClick) => !byClick && QuietMode;
+
+        /// <summary>
         /// Assembly directory
         /// </summary>
         public static string AssemblyDirectory => Path.GetDirectoryName(typeof(UpdaterSettings).Assembly.Location);
@@ -219,6 +245,9 @@ namespace rensaRen
         {
             try
             {
+                QuietMode = bool.TryParse(
+                    Registry.GetValue(@"HKEY_CURRENT_USER\Software\ModPlus\AutoUpdater", "QuietMode", null)?.ToString(), out bool quiet) && quiet;
+
                 // Организационный файл имеет приоритетное значение.
                 IsUsedOrganizationOverrides = OrganizationConfigFile.SectionExist("AutoUpdater");
 
@@ -265,6 +294,15 @@ namespace rensaRen
                     settingsKey?.SetValue("ShowResultDialog", ShowResultDialog);
                 }
             }
+        }
+
+        /// <summary>
+        /// Save quiet mode beside the other settings
+        /// </summary>
+        public static void SaveQuietMode()
+        {
+            using (var settingsKey = Registry.CurrentUser.CreateSubKey(@"Software\ModPlus\AutoUpdater"))
+                settingsKey?.SetValue("QuietMode", QuietMode);
         }
 
         /// <summary>

@@ -121,7 +121,7 @@ namespace rensaRen.TimeCheckers
                             // Local items are always shown. Other scopes are compared by their
                             // integer value against the user's list, so a filtered item is skipped
                             // silently.
-                            if (showAll || newsItem.Scope == NewsItemScopeDto.Local ||
+                            if (showAll || newsItem.Scope == Enums.NewsItemScope.Local ||
                                 userItemNotificationStateIds.Contains((int)newsItem.Scope))
                             {
                                 string newsName;

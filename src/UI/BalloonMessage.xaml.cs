@@ -32,7 +32,7 @@ namespace rensaRen.UI
             _exceptionsDetails = exceptionsDetails;
             _networkException = networkException;
             // Done after InitializeComponent, so the control's own resource dictionary exists.
-            Language.SetLanguageProvider(Resources);
+            rensaRen.Language.SetLanguageProvider(Resources);
 
             TbNewPluginsNotInMenu.Visibility = menuNotBuild ? Visibility.Visible : Visibility.Collapsed;
             

@@ -13,6 +13,7 @@ namespace rensaRen.UI
         {
             InitializeComponent();
             UpdaterHelpers.IsShowedHtmlExceptionMessage = true;
+            Closed += (_, _) => UpdaterHelpers.IsShowedHtmlExceptionMessage = false;
             WebBrowser.NavigateToString(htmlExceptionMessage);
         }
 

@@ -16,7 +16,7 @@ namespace rensaRen.UI
         {
             InitializeComponent();
 
-            if (Language.RusWebLanguages.Contains(CultureInfo.InstalledUICulture.Name))
+            if (rensaRen.Language.RusWebLanguages.Contains(CultureInfo.InstalledUICulture.Name))
             {
                 Title = "Модуль автообновлений";
                 TbMainMessage.Text = "Внимание! " +
@@ -44,7 +44,7 @@ namespace rensaRen.UI
 
         private void Hyperlink_OnClick(object sender, RoutedEventArgs e)
         {
-            Process.Start(Language.RusWebLanguages.Contains(CultureInfo.InstalledUICulture.Name)
+            Process.Start(rensaRen.Language.RusWebLanguages.Contains(CultureInfo.InstalledUICulture.Name)
                 ? "https://product.example/ru/localization"
                 : "https://product.example/en/localization");
         }

@@ -937,7 +937,7 @@ namespace rensaRen.UI
                             {
                                 var wh = xElement.Attribute("WH")?.Value;
                                 int side = int.TryParse(wh, out var i) ? i : 32;
-                                plugin.Size = side == 32 ? PluginSize.Small : PluginSize.Large;
+                                plugin.Size = side == 32 ? PluginSize.Large : PluginSize.Small;
                             }
 
                             plugin.IsEnabledChangeSize = product.ProductFor != ProductFor.Revit;

@@ -16,7 +16,7 @@ namespace rensaRen.UI
         public MenuManagerWindow()
         {
             InitializeComponent();
-            Title = Language.GetItem("cm14");
+            Title = rensaRen.Language.GetItem("cm14");
         }
 
         /// <summary>

@@ -24,11 +24,11 @@ namespace rensaRen.UI
         public NetworkProblemWindow(Exception exception, string additionalDetails)
         {
             InitializeComponent();
-            Language.SetLanguageProvider(Resources);
+            rensaRen.Language.SetLanguageProvider(Resources);
             _exception = exception;
             _additionalDetails = additionalDetails;
-            LbTitle.Content = Language.GetPluginLocalName("AutoUpdater").ToUpper();
-            TbHeader.Text = Language.GetItem("err19");
+            LbTitle.Content = rensaRen.Language.GetPluginLocalName("AutoUpdater").ToUpper();
+            TbHeader.Text = rensaRen.Language.GetItem("err19");
 
             NetworkErrorUtils.TryFind(exception, out var kind, out var matchedException);
             FillExplanation(kind);
@@ -128,7 +128,7 @@ namespace rensaRen.UI
         /// <returns>The translated text, or <c>null</c>.</returns>
         private static string GetApiItem(string key)
         {
-            var value = Language.GetModPlusApiItem(key);
+            var value = rensaRen.Language.GetLanleTroApiItem(key);
             return string.IsNullOrWhiteSpace(value) || value == LocalizationError ? null : value;
         }
 

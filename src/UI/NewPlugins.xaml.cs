@@ -40,7 +40,7 @@ namespace rensaRen.UI
             Plugins = list;
 
             InitializeComponent();
-            Language.SetLanguageProvider(Resources);
+            rensaRen.Language.SetLanguageProvider(Resources);
         }
 
         /// <summary>

@@ -28,7 +28,7 @@ namespace rensaRen.UI
             _id = id;
             Hyperlink.NavigateUri = new Uri(uri);
             UpdaterHelpers.IsShowedNewsMessage = true;
-            Language.SetLanguageProvider(Resources);
+            rensaRen.Language.SetLanguageProvider(Resources);
         }
 
         private void BtClose_OnClick(object sender, RoutedEventArgs e)
@@ -50,7 +50,7 @@ namespace rensaRen.UI
 
         private void OnClosing()
         {
-            using (var modPlusKey = Registry.CurrentUser.CreateSubKey(@"Software\ModPlus"))
+            using (var modPlusKey = Registry.CurrentUser.CreateSubKey(@"Software\LanleTro"))
             {
                 using var newsKey = modPlusKey?.CreateSubKey("News");
                 newsKey?.CreateSubKey(_id);

@@ -15,9 +15,9 @@ namespace rensaRen.UI
         public NoAccessMessageWindow()
         {
             InitializeComponent();
-            Title = Language.GetItem("h60");
+            Title = rensaRen.Language.GetItem("h60");
             TbMessage.Text = string.Format(
-                Language.GetItem("h62"),
+                rensaRen.Language.GetItem("h62"),
                 UpdaterSettings.CurDir,
                 Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "ModPlus"));
         }

@@ -374,7 +374,7 @@ namespace rensaRen.UI
                     _remotePlugins = allFunctions.Where(p => p.IsPublished).ToList();
                 }
 
-                var hkcu = Registry.CurrentUser.CreateSubKey("Software\\ModPlus");
+                var hkcu = Registry.CurrentUser.CreateSubKey("Software\\LanleTro");
                 if (hkcu != null &&
                     int.TryParse(hkcu.GetValue("UserId", string.Empty).ToString(), out var userId) &&
                     userId != 0)

@@ -18,7 +18,7 @@ namespace rensaRen.UI
 		public PluginManagerWindow()
 		{
 			InitializeComponent();
-			Title = Language.GetItem("cm12");
+			Title = rensaRen.Language.GetItem("cm12");
 		}
 
 		private async void Window_Loaded(object sender, RoutedEventArgs e)

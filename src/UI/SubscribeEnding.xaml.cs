@@ -14,7 +14,7 @@ namespace rensaRen.UI
 			InitializeComponent();
 		    TbMessage.Text = message;
 		    UpdaterHelpers.IsShowedSubscribeEndingMessage = true;
-			Language.SetLanguageProvider(Resources);
+			rensaRen.Language.SetLanguageProvider(Resources);
 		}
 
 		private void BtClose_OnClick(object sender, RoutedEventArgs e)

@@ -3,7 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Collections.Generic;
 using rensaRen.Enums;
-using rensaRen.SupportedProducts.Products;
+using SupportedProducts.Products;
 using rensaRen.Updaters.UpdateItems;
 using rensaRen.Utils;
 using rensaRen.Web.Dto;

@@ -4,7 +4,7 @@ using System.Linq;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using rensaRen.Enums;
-using rensaRen.SupportedProducts;
+using SupportedProducts;
 using rensaRen.Utils;
 using rensaRen.Web;
 

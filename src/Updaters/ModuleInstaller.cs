@@ -101,7 +101,7 @@ namespace rensaRen.Updaters
                     {
                         LocalLogger.Add("Update helper found, cancelling current operations and launching it");
                         UpdaterHelpers.CancellationTokenSource.Cancel();
-                        using (var savedSettingsKey = Registry.CurrentUser.CreateSubKey("Software\\LanleTro\\AutoUpdater"))
+                        using (var savedSettingsKey = Registry.CurrentUser.CreateSubKey("Software\\ModPlus\\AutoUpdater"))
                             savedSettingsKey?.SetValue("ImmediatelyRunCheck", "True");
                         Process.Start(UpdateHelper, $"\"{LocalLogger.LogFilePath}\"");
                         LocalLogger.Add("Update helper process started");

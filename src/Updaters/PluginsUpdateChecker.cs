@@ -67,7 +67,7 @@ namespace rensaRen.Updaters
                             {
                                 // Должен совпадать с нашей подписью в mpif, и должна быть больше новая версия
                                 if (!string.IsNullOrEmpty(local.ProductName) &&
-                                    local.ProductName.Equals("LanleTro") &&
+                                    local.ProductName.Equals("ModPlus") &&
                                     Version.Parse(functionItem.Version) > local.Version)
                                 {
                                     result.Add(functionItem);

@@ -123,7 +123,7 @@ namespace rensaRen.Updaters
 
             foreach (var rebuildMenuProduct in _rebuildMenuProducts)
             {
-                sb.Append(Language.GetItem("msg45") + " " + rebuildMenuProduct);
+                sb.AppendLine(Language.GetItem("msg45") + " " + rebuildMenuProduct);
             }
 
             if (sb.Length == 0)

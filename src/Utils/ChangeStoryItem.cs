@@ -271,26 +271,26 @@ namespace rensaRen.Utils
                 {
                     werePath = Path.Combine(
                         UpdaterSettings.ExtensionsDirectory,
-                        $"LanleTro_{ProductHelpers.SupportedAutocadExternalVersions.First()}.dll");
+                        $"ModPlus_{ProductHelpers.SupportedAutocadExternalVersions.First()}.dll");
                 }
                 else if (product.Contains("Revit"))
                 {
                     werePath = Path.Combine(
                         UpdaterSettings.ExtensionsDirectory,
-                        $"LanleTro_Revit_{ProductHelpers.SupportedRevitVersions.First()}.dll");
+                        $"ModPlus_Revit_{ProductHelpers.SupportedRevitVersions.First()}.dll");
                 }
                 else if (product.Contains("Renga"))
                 {
                     werePath = Directory.EnumerateFiles(
                         UpdaterSettings.ExtensionsDirectory,
-                        $"LanleTro_Renga_*.dll",
+                        $"ModPlus_Renga_*.dll",
                         SearchOption.TopDirectoryOnly).FirstOrDefault();
                 }
                 else if (product.Contains("nanoCAD"))
                 {
                     werePath = Path.Combine(
                         UpdaterSettings.ExtensionsDirectory,
-                        $"LanleTro_nanoCAD_{ProductHelpers.SupportedNanocadVersions.First()}.dll");
+                        $"ModPlus_nanoCAD_{ProductHelpers.SupportedNanocadVersions.First()}.dll");
                 }
             }
 

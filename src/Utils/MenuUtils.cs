@@ -74,7 +74,7 @@ namespace rensaRen.Utils
                 menuXElement);
             LocalLogger.Add($"Menu for {productFor} saved to disk");
 
-            if (productFor == ProductFor.General || productFor == ProductFor.Revit)
+            if (productFor == ProductFor.AutoCAD || productFor == ProductFor.Revit)
             {
                 if (Registry.CurrentUser.OpenSubKey($@"Software\ModPlus\Adaptation\{productFor}") != null)
                 {

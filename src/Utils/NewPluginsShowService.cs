@@ -12,10 +12,10 @@ namespace rensaRen.Utils
     {
         private static NewPlugins? _win;
 
-        public static async Task Request(List<PluginInstallItem> installItems)
+        public static async Task Request(List<PluginInstallItem> installItems, bool quiet)
         {
-            // Если нет новых плагинов - выход
-            if (installItems.Count == 0)
+            // Если нет новых плагинов или проход тихий - выход
+            if (installItems.Count == 0 || quiet)
                 return;
 
             // Если установлен флаг "Устанавливать плагины принудительно"

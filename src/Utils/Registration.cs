@@ -6,6 +6,7 @@
  */
 namespace rensaRen.Utils;
 
+using mp.Core;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;

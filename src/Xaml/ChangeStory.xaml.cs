@@ -17,9 +17,9 @@ namespace rensaRen.Xaml
         public ChangeStory()
         {
             InitializeComponent();
-            rensaRen.Language.SetLanguageProviderForWindow(Resources);
-            TbCurrentGeneralVersionHeader.Text = rensaRen.Language.GetItem("Common", "currentGeneralVersion") + ":";
-            TbRemoteGeneralVersionHeader.Text = rensaRen.Language.GetItem("Common", "remoteGeneralVersion") + ":";
+            rensaRen.Language.SetLanguageProvider(Resources);
+            TbCurrentGeneralVersionHeader.Text = rensaRen.Language.GetCommonItem("currentGeneralVersion") + ":";
+            TbRemoteGeneralVersionHeader.Text = rensaRen.Language.GetCommonItem("remoteGeneralVersion") + ":";
         }
 
         private void ChangeStory_OnContentRendered(object sender, EventArgs e)
@@ -83,7 +83,7 @@ namespace rensaRen.Xaml
             }
             catch (Exception exception)
             {
-                UpdaterHelpers.ProcessException(exception);
+                ErrorsLogger.AddException(exception);
                 return null;
             }
         }

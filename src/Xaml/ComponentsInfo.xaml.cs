@@ -14,7 +14,7 @@ using SupportedProducts;
 using SupportedProducts.Products;
 using rensaRen.Web;
 using rensaRen.Web.Dto;
-using rensaRen.Web.Dto.Enums;
+using rensaRen.Enums;
 
 namespace rensaRen.Xaml
 {
@@ -27,11 +27,11 @@ namespace rensaRen.Xaml
         public ComponentsInfo()
         {
             InitializeComponent();
-            rensaRen.Language.SetLanguageProviderForWindow(Resources);
+            rensaRen.Language.SetLanguageProvider(Resources);
             _errors = new List<string>();
             Items = new ObservableCollection<ComponentInfoItem>();
-            TbCurrentGeneralVersionHeader.Text = rensaRen.Language.GetItem("Common", "currentGeneralVersion") + ":";
-            TbRemoteGeneralVersionHeader.Text = rensaRen.Language.GetItem("Common", "remoteGeneralVersion") + ":";
+            TbCurrentGeneralVersionHeader.Text = rensaRen.Language.GetCommonItem("currentGeneralVersion") + ":";
+            TbRemoteGeneralVersionHeader.Text = rensaRen.Language.GetCommonItem("remoteGeneralVersion") + ":";
         }
 
         public ObservableCollection<ComponentInfoItem> Items{ get; }
@@ -69,7 +69,7 @@ namespace rensaRen.Xaml
                 string curPath = Path.Combine(UpdaterSettings.CurDir, "mpConfig.exe");
                 var configuratorItem = new ComponentInfoItem(
                     "Configurator", 
-                    rensaRen.Language.GetItem("AutoUpdater", "c1"),
+                    rensaRen.Language.GetItem("c1"),
                     File.Exists(curPath)
                         ? Version.Parse(FileVersionInfo.GetVersionInfo(curPath).FileVersion)
                         : null);
@@ -77,7 +77,7 @@ namespace rensaRen.Xaml
 
                 var autoUpdaterItem = new ComponentInfoItem(
                     "AutoUpdater",
-                    rensaRen.Language.GetItem("AutoUpdater", "c2"),
+                    rensaRen.Language.GetItem("c2"),
                     Assembly.GetExecutingAssembly().GetName().Version);
                 Items.Add(autoUpdaterItem);
 
@@ -89,7 +89,7 @@ namespace rensaRen.Xaml
                                         !f.ToLower().Contains("modplus_renga")) ?? string.Empty;
                 var autocadExtItem = new ComponentInfoItem(
                     "AutocadModule",
-                    rensaRen.Language.GetItem("AutoUpdater", "c3"),
+                    rensaRen.Language.GetItem("c3"),
                     File.Exists(curPath)
                         ? Version.Parse(FileVersionInfo.GetVersionInfo(curPath).FileVersion)
                         : null);
@@ -98,7 +98,7 @@ namespace rensaRen.Xaml
                 curPath = allDlls.LastOrDefault(f => f.ToLower().Contains("modplus_revit_")) ?? string.Empty;
                 var revitExtItem = new ComponentInfoItem(
                     "RevitModule",
-                    rensaRen.Language.GetItem("AutoUpdater", "c4"),
+                    rensaRen.Language.GetItem("c4"),
                     File.Exists(curPath)
                         ? Version.Parse(FileVersionInfo.GetVersionInfo(curPath).FileVersion)
                         : null);
@@ -107,7 +107,7 @@ namespace rensaRen.Xaml
                 curPath = allDlls.LastOrDefault(f => f.ToLower().Contains("modplus_renga")) ?? string.Empty;
                 var rengaExtItem = new ComponentInfoItem(
                     "RengaModule",
-                    rensaRen.Language.GetItem("AutoUpdater", "c5"),
+                    rensaRen.Language.GetItem("c5"),
                     File.Exists(curPath)
                         ? Version.Parse(FileVersionInfo.GetVersionInfo(curPath).FileVersion)
                         : null);
@@ -116,14 +116,14 @@ namespace rensaRen.Xaml
                 curPath = Path.Combine(UpdaterSettings.CurDir, "Data", "mpBaseInt.dll");
                 var dataItem = new ComponentInfoItem(
                     "Data",
-                    rensaRen.Language.GetItem("AutoUpdater", "c6"),
+                    rensaRen.Language.GetItem("c6"),
                     File.Exists(curPath)
                         ? Version.Parse(FileVersionInfo.GetVersionInfo(curPath).FileVersion)
                         : null);
                 Items.Add(dataItem);
 
                 curPath = Path.Combine(UpdaterSettings.DwgBaseDirectory, "mpDwgBase.xml");
-                var dwgBaseItem = new ComponentInfoItem("DwgBase", rensaRen.Language.GetItem("AutoUpdater", "c7"), null);
+                var dwgBaseItem = new ComponentInfoItem("DwgBase", rensaRen.Language.GetItem("c7"), null);
                 if (File.Exists(curPath))
                 {
                     string version = XDocument.Load(curPath).Root?.Attribute("version")?.Value;
@@ -131,7 +131,7 @@ namespace rensaRen.Xaml
                     {
                         dwgBaseItem = new ComponentInfoItem(
                             "DwgBase",
-                            rensaRen.Language.GetItem("AutoUpdater", "c7"),
+                            rensaRen.Language.GetItem("c7"),
                             Version.Parse(version));
                     }
                 }
@@ -140,7 +140,7 @@ namespace rensaRen.Xaml
             }
             catch (Exception exception)
             {
-                SetError(rensaRen.Language.GetItem("AutoUpdater", "err2") + ": " + exception.Message);
+                SetError(rensaRen.Language.GetItem("err2") + ": " + exception.Message);
             }
         }
 
@@ -182,7 +182,7 @@ namespace rensaRen.Xaml
             }
             catch (Exception exception)
             {
-                SetError(rensaRen.Language.GetItem("AutoUpdater", "err3") + ": " + exception.Message);
+                SetError(rensaRen.Language.GetItem("err3") + ": " + exception.Message);
             }
         }
 
@@ -202,7 +202,7 @@ namespace rensaRen.Xaml
                         {
                             foreach (var availPrdVersion in prVersions.Where(v => !string.IsNullOrWhiteSpace(v)))
                             {
-                                if (function.ProductFor == ProductFor.Autocad)
+                                if (function.ProductFor == ProductFor.AutoCAD)
                                 {
                                     if (!productStorage.Autocad.All(p => p.ExternalVersion != availPrdVersion))
                                     {
@@ -303,7 +303,7 @@ namespace rensaRen.Xaml
             }
             catch (Exception exception)
             {
-                SetError(rensaRen.Language.GetItem("AutoUpdater", "err4") + ": " + exception.Message);
+                SetError(rensaRen.Language.GetItem("err4") + ": " + exception.Message);
             }
         }
 
@@ -321,7 +321,7 @@ namespace rensaRen.Xaml
             }
             catch (Exception exception)
             {
-                SetError(rensaRen.Language.GetItem("AutoUpdater", "err21") + ": " + exception.Message);
+                SetError(rensaRen.Language.GetItem("err21") + ": " + exception.Message);
             }
         }
         #endregion

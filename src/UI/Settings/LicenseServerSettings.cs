@@ -175,7 +175,7 @@ namespace rensaRen.UI.Settings
             {
                 if (string.IsNullOrEmpty(WebLicenseServerUserEmail))
                     return false;
-                return Guid.TryParse(WebLicenseServerGuid.ToString(), out _);
+                return WebLicenseServerGuid != Guid.Empty;
             }
         }
 

@@ -53,7 +53,7 @@ namespace rensaRen.Updaters.UpdateItems
                     string url = "https://lanletro.org/";
                     // Each of the four listed ProductFor values adds its own path segment; any
                     // other value adds none.
-                    if (ProductFor == ProductFor.AutoCad)
+                    if (ProductFor == ProductFor.AutoCAD)
                         url += "autocadplugins/";
                     else if (ProductFor == ProductFor.Revit)
                         url += "revitplugins/";
