@@ -598,7 +598,7 @@ namespace rensaRen
         {
             try
             {
-                using (var rk = Registry.CurrentUser.OpenSubKey(@"Software\ModPlus"))
+                using (var rk = Registry.CurrentUser.OpenSubKey(@"Software\LanleTro"))
                 {
                     return rk?.GetValue("email")?.ToString() ?? string.Empty;
                 }
