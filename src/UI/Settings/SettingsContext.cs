@@ -1,13 +1,12 @@
 using System;
 using System.Collections.Generic;
-using rensaRen.Infrastructure;
 
 namespace rensaRen.UI.Settings
 {
     /// <summary>
     /// Контекст окна настроек: страницы настроек и параметры автообновления
     /// </summary>
-    internal class SettingsContext : ObservableObject
+    internal class SettingsContext
     {
         public GeneralSettings General { get; } = new GeneralSettings();
 
