@@ -17,6 +17,7 @@ namespace rensaRen
         private static SettingsWindow _settingsWindow;
         private static int _updateCheckTime = DefaultUpdateCheckTime;
         private static bool _quietMode;
+        private static bool _settingsLoaded;
         public static readonly IReadOnlyList<TimeSpan> UpdateCheckIntervals = new[]
         {
             TimeSpan.FromMinutes(30),
@@ -243,6 +244,7 @@ namespace rensaRen
         /// </summary>
         public static void LoadSettings()
         {
+            _settingsLoaded = true;
             try
             {
                 QuietMode = bool.TryParse(
@@ -276,7 +278,8 @@ namespace rensaRen
         {
             // В организационном режиме записывать ничего не нужно:
             // настройки принудительно заданы в файле организации.
-            if (IsUsedOrganizationOverrides)
+            // Without a load in this start (the start stopped earlier) the defaults would overwrite the user's settings.
+            if (IsUsedOrganizationOverrides || !_settingsLoaded)
                 return;
 
             var baseKey = Registry.CurrentUser.CreateSubKey(@"Software\ModPlus");

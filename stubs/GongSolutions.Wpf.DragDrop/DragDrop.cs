@@ -4,6 +4,7 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
 using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
@@ -82,8 +83,22 @@ namespace GongSolutions.Wpf.DragDrop
         private static void OnDragSourceMouseDown(object sender, MouseButtonEventArgs e)
         {
             // The item under the mouse becomes the candidate; nothing is dragged until the mouse moves far enough.
+            // As in the library, a press inside a text box, combo box or slider starts no drag.
             _dragStart = e.GetPosition((IInputElement)sender);
-            _dragItem = FindContainer(e.OriginalSource as DependencyObject, (DependencyObject)sender)?.DataContext;
+            _dragItem = IsInInputControl(e.OriginalSource as DependencyObject, (DependencyObject)sender)
+                ? null
+                : FindContainer(e.OriginalSource as DependencyObject, (DependencyObject)sender)?.DataContext;
+        }
+
+        private static bool IsInInputControl(DependencyObject d, DependencyObject root)
+        {
+            for (; d != null && d != root; d = d is Visual or Visual3D ? VisualTreeHelper.GetParent(d) : LogicalTreeHelper.GetParent(d))
+            {
+                if (d is TextBoxBase or ComboBox or RangeBase)
+                    return true;
+            }
+
+            return false;
         }
 
         private static void OnDragSourceMouseMove(object sender, MouseEventArgs e)

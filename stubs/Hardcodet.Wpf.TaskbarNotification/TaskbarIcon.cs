@@ -63,8 +63,9 @@ namespace Hardcodet.Wpf.TaskbarNotification
 
         public TaskbarIcon()
         {
-            // The icon appears in the tray as soon as an Icon is set.
-            _notifyIcon = new Forms.NotifyIcon { Visible = true };
+            // As in the library, the icon is in the tray from the start (blank until the program sets its own), so
+            // a balloon tip shown at once is not dropped.
+            _notifyIcon = new Forms.NotifyIcon { Icon = System.Drawing.Icon.FromHandle(new System.Drawing.Bitmap(16, 16).GetHicon()), Visible = true };
             _notifyIcon.MouseUp += (_, e) =>
             {
                 if (e.Button == Forms.MouseButtons.Right)

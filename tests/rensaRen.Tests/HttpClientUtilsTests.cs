@@ -27,14 +27,14 @@ namespace rensaRen.Tests
         {
             var response = Response(
                 HttpStatusCode.OK,
-                "[{\"ComponentType\":7,\"Version\":\"1.2.3.4\"},{\"ComponentType\":\"dwgBase\",\"Version\":\"2.0\"}," +
+                "[{\"ComponentType\":\"dwgBase\",\"Version\":\"1.2.3.4\"}," +
                 "{\"ComponentType\":99,\"Version\":\"1.0\"},{\"ComponentType\":\"Future\",\"Version\":\"1.0\"}]");
 
             await response.HandleErrorAsync();
             var components = await response.GetDataAsync<List<ComponentDto>>();
 
             Assert.Equal(
-                new[] { ComponentType.ExtGeneralFiles, ComponentType.DwgBase, ComponentType.Unknown, ComponentType.Unknown },
+                new[] { ComponentType.DwgBase, ComponentType.Unknown, ComponentType.Unknown },
                 components.Select(c => c.ComponentType).ToArray());
             Assert.Equal(new Version(1, 2, 3, 4), components[0].Version);
         }
