@@ -92,7 +92,7 @@ namespace GongSolutions.Wpf.DragDrop
 
         private static bool IsInInputControl(DependencyObject d, DependencyObject root)
         {
-            for (; d != null && d != root; d = d is Visual or Visual3D ? VisualTreeHelper.GetParent(d) : LogicalTreeHelper.GetParent(d))
+            for (; d != null && d != root; d = GetParent(d))
             {
                 if (d is TextBoxBase or ComboBox or RangeBase)
                     return true;
@@ -181,9 +181,12 @@ namespace GongSolutions.Wpf.DragDrop
         }
 
         /// <summary>The nearest item container above <paramref name="d"/>, up to <paramref name="root"/>.</summary>
+        private static DependencyObject GetParent(DependencyObject d) =>
+            d is Visual or Visual3D ? VisualTreeHelper.GetParent(d) : LogicalTreeHelper.GetParent(d);
+
         internal static FrameworkElement FindContainer(DependencyObject d, DependencyObject root)
         {
-            for (; d != null && d != root; d = d is Visual or Visual3D ? VisualTreeHelper.GetParent(d) : LogicalTreeHelper.GetParent(d))
+            for (; d != null && d != root; d = GetParent(d))
             {
                 if (d is FrameworkElement element && ItemsControl.ItemsControlFromItemContainer(element) != null)
                     return element;
