@@ -580,7 +580,7 @@ namespace rensaRen
                 // OpenSubKey returns null when the old key is absent. In that case nothing is
                 // copied.
                 var oldKey = Registry.LocalMachine.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\ModPlus for AutoCAD and Revit");
-                var currentKey = Registry.CurrentUser.CreateSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\ModPlus");
+                using var currentKey = Registry.CurrentUser.CreateSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\ModPlus");
                 if (oldKey != null && currentKey != null)
                 {
                     using (oldKey)

@@ -86,13 +86,13 @@ namespace rensaRen
                     var nameAttr = xElement.Attribute("Name");
                     var verAttr = xElement.Attribute("Version");
 
-                    if (nameAttr != null && verAttr != null)
+                    if (nameAttr != null && verAttr != null && Version.TryParse(verAttr.Value, out var version))
                     {
                         localLanguages.Add(new LocalLang
                         {
                             Name = nameAttr.Value,
                             File = localFile,
-                            Version = Version.Parse(verAttr.Value)
+                            Version = version
                         });
 
                         hasAnyLocalFiles = true;
@@ -199,9 +199,16 @@ namespace rensaRen
             foreach (var langFile in Directory.GetFiles(LangDir, "*.xml", SearchOption.TopDirectoryOnly))
             {
                 XElement xElement;
-                using (var fileStream = new FileStream(langFile, FileMode.Open, FileAccess.Read, FileShare.Read))
+                try
                 {
-                    xElement = XElement.Load(fileStream);
+                    using (var fileStream = new FileStream(langFile, FileMode.Open, FileAccess.Read, FileShare.Read))
+                    {
+                        xElement = XElement.Load(fileStream);
+                    }
+                }
+                catch
+                {
+                    continue;
                 }
 
                 var langName = xElement.Attribute("Name");
@@ -487,7 +494,9 @@ namespace rensaRen
             else
             {
                 file = Path.Combine(LangDir, "ru-RU.xml");
-                CurrentLanguageName = "ru-RU";
+                if (!File.Exists(file))
+                    file = Directory.EnumerateFiles(LangDir, "*.xml", SearchOption.TopDirectoryOnly).First();
+                CurrentLanguageName = Path.GetFileNameWithoutExtension(file);
                 using (var fileStream = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 {
                     CurrentLanguageDocument = XDocument.Load(fileStream);

@@ -196,7 +196,7 @@ namespace rensaRen
 
         private static void SubscribeTipClick()
         {
-            if (_tipClickSubscribed)
+            if (_tipClickSubscribed || App.IconViewModel == null)
                 return;
 
             App.IconViewModel.SubscribeOnTrayBalloonTipClicked(() =>

@@ -31,7 +31,7 @@ public static class RegistryData
 
         foreach (string subKeyName in pluginRegistryKey.GetSubKeyNames())
         {
-            var subKey = pluginRegistryKey.OpenSubKey(subKeyName);
+            using var subKey = pluginRegistryKey.OpenSubKey(subKeyName);
             if (subKey is null)
                 continue;
 
@@ -40,7 +40,7 @@ public static class RegistryData
             {
                 foreach (string menuItem in menuItemKeys)
                 {
-                    var itemKey = subKey.OpenSubKey(menuItem);
+                    using var itemKey = subKey.OpenSubKey(menuItem);
                     if (itemKey is null)
                         continue;
 

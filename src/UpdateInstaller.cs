@@ -97,6 +97,7 @@ internal class UpdateInstaller
             }
         }
 
+        lastException ??= firstException;
         if (lastException is not null)
         {
             LocalLogger.Add(

@@ -45,6 +45,8 @@ namespace rensaRen
         /// </summary>
         private static readonly UpdateItemsData UpdateItemsData = new UpdateItemsData();
 
+        private static readonly object UpdatingProcessLock = new object();
+
         /// <summary>
         /// Collects the result text and the important-updates flag; the checkers, the installer and
         /// the menu rebuild all write to it, and it is read once at the end for the final
@@ -141,15 +143,18 @@ namespace rensaRen
             }
 
             // Задача на обновление уже выполняется
-            if (UpdaterHelpers.IsUpdatingProcess)
+            lock (UpdatingProcessLock)
             {
-                LocalLogger.Add("Aborted: update process is already running");
-                return;
-            }
+                if (UpdaterHelpers.IsUpdatingProcess)
+                {
+                    LocalLogger.Add("Aborted: update process is already running");
+                    return;
+                }
 
-            // From here on every exit goes through the finally block, which resets this flag, so a
-            // crash cannot leave later passes blocked.
-            UpdaterHelpers.IsUpdatingProcess = true;
+                // From here on every exit goes through the finally block, which resets this flag, so a
+                // crash cannot leave later passes blocked.
+                UpdaterHelpers.IsUpdatingProcess = true;
+            }
 
             ProgressWindow? progressWindow = null;
 

@@ -165,7 +165,7 @@ namespace rensaRen
         {
             try
             {
-                var rkApp = Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run", true);
+                using var rkApp = Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run", true);
 
                 if (isChecked)
                     rkApp?.SetValue("ModPlusAutoUpdater", typeof(UpdaterHelpers).Assembly.Location);
@@ -189,7 +189,7 @@ namespace rensaRen
                 || localVersion is null)
                 return false;
             if (remoteVersion.Major > localVersion.Major
-                || remoteVersion.Minor > localVersion.Minor)
+                || (remoteVersion.Major == localVersion.Major && remoteVersion.Minor > localVersion.Minor))
                 return true;
             return false;
         }

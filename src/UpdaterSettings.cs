@@ -486,7 +486,7 @@ namespace rensaRen
                 });
                 return true;
             }
-            catch (Exception exception)
+            catch (Exception exception) when (!IoErrorUtils.IsFileInUse(exception))
             {
                 ErrorsLogger.AddException(exception);
                 return false;

@@ -20,7 +20,7 @@ namespace rensaRen.Web
                         ? (ComponentType)numericValue
                         : ComponentType.Unknown;
                 case JsonToken.String:
-                    return Enum.TryParse<ComponentType>((string)reader.Value, true, out var enumValue)
+                    return Enum.TryParse<ComponentType>((string)reader.Value, true, out var enumValue) && Enum.IsDefined(typeof(ComponentType), enumValue)
                         ? enumValue
                         : ComponentType.Unknown;
                 default:

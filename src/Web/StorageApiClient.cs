@@ -176,7 +176,7 @@ namespace rensaRen.Web
             {
                 var uri =$"Languages/{fileName}.xml";
 
-                var response = await HttpClient.GetAsync(GetUri(uri), token).ConfigureAwait(false);
+                using var response = await HttpClient.GetAsync(GetUri(uri), token).ConfigureAwait(false);
                 await response.HandleErrorAsync().ConfigureAwait(false);
                 return await response.Content.ReadAsStringSafeAsync().ConfigureAwait(false);
             }
@@ -203,7 +203,7 @@ namespace rensaRen.Web
             {
                 var uri = $"Menu/{product} standard menu.xml";
 
-                var response = await HttpClient.GetAsync(GetUri(uri)).ConfigureAwait(false);
+                using var response = await HttpClient.GetAsync(GetUri(uri)).ConfigureAwait(false);
                 await response.HandleErrorAsync().ConfigureAwait(false);
                 return await response.Content.ReadAsStringSafeAsync().ConfigureAwait(false);
             }

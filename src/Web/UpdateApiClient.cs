@@ -229,7 +229,7 @@ namespace rensaRen.Web
                 // request raises an exception that is caught below, so cancellation also ends in
                 // null. ConfigureAwait(false) lets the continuations run without returning to the
                 // caller's synchronization context.
-                var response = await HttpClient.GetAsync(
+                using var response = await HttpClient.GetAsync(
                         GetUri($"{LanguagesRoute}/{fileName}.xml"),
                         token)
                     .ConfigureAwait(false);
@@ -253,7 +253,7 @@ namespace rensaRen.Web
             // the path, not into a query string.
             try
             {
-                var response = await HttpClient.GetAsync(
+                using var response = await HttpClient.GetAsync(
                         GetUri($"{MenuRoute}/{product}"))
                     .ConfigureAwait(false);
                 await HttpClientUtils.HandleErrorAsync(response).ConfigureAwait(false);
