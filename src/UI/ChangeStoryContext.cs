@@ -161,7 +161,7 @@ namespace rensaRen.UI
 
                         _changeStoryYear = ChangeStoryYears.Contains(DateTime.Now.Year)
                             ? DateTime.Now.Year
-                            : ChangeStoryYears.LastOrDefault();
+                            : ChangeStoryYears.FirstOrDefault();
 
                         OnPropertyChanged(nameof(ChangeStoryYear));
                     }

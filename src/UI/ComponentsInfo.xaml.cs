@@ -196,25 +196,25 @@ namespace rensaRen.UI
                         switch (component.ComponentType)
                         {
                             case ComponentType.AutoUpdater:
-                                Items.First(c => c.Name == "AutoUpdater").RemoteVersion = component.Version;
+                                foreach (var item in Items.Where(c => c.Name == "AutoUpdater")) item.RemoteVersion = component.Version;
                                 break;
                             case ComponentType.ExtAutocadDlls:
-                                Items.First(c => c.Name == "AutocadModule").RemoteVersion = component.Version;
+                                foreach (var item in Items.Where(c => c.Name == "AutocadModule")) item.RemoteVersion = component.Version;
                                 break;
                             case ComponentType.ExtRevitDlls:
-                                Items.First(c => c.Name == "RevitModule").RemoteVersion = component.Version;
+                                foreach (var item in Items.Where(c => c.Name == "RevitModule")) item.RemoteVersion = component.Version;
                                 break;
                             case ComponentType.ExtRengaDlls:
-                                Items.First(c => c.Name == "RengaModule").RemoteVersion = component.Version;
+                                foreach (var item in Items.Where(c => c.Name == "RengaModule")) item.RemoteVersion = component.Version;
                                 break;
                             case ComponentType.ExtNanocadDlls:
-                                Items.First(c => c.Name == "NanocadModule").RemoteVersion = component.Version;
+                                foreach (var item in Items.Where(c => c.Name == "NanocadModule")) item.RemoteVersion = component.Version;
                                 break;
                             case ComponentType.Data:
-                                Items.First(c => c.Name == "Data").RemoteVersion = component.Version;
+                                foreach (var item in Items.Where(c => c.Name == "Data")) item.RemoteVersion = component.Version;
                                 break;
                             case ComponentType.DwgBase:
-                                Items.First(c => c.Name == "DwgBase").RemoteVersion = component.Version;
+                                foreach (var item in Items.Where(c => c.Name == "DwgBase")) item.RemoteVersion = component.Version;
                                 break;
                         }
                     }

@@ -514,7 +514,8 @@ namespace rensaRen.UI
                 {
                     if (dropInfo.InsertPosition.HasFlag(RelativeInsertPosition.TargetItemCenter))
                     {
-                        if (sourcePlugin.ParentMenuItem == targetItem)
+                        if (sourcePlugin.ParentMenuItem == targetItem ||
+                            (targetItem is StackedPanel && sourcePlugin.Items.Count > 0)) // Нельзя так
                             return;
 
                         dropInfo.DropTargetAdorner = DropTargetAdorners.Highlight;
@@ -554,6 +555,8 @@ namespace rensaRen.UI
                     {
                         if (targetPlugin.ParentMenuItem is StackedPanel { Items.Count: 3 })
                             return; // Максимум 3
+                        if (targetPlugin.ParentMenuItem is not MenuGroup && sourcePlugin.Items.Count > 0)
+                            return; // Нельзя так
 
                         dropInfo.DropTargetAdorner = DropTargetAdorners.Insert;
                         dropInfo.Effects = DragDropEffects.Move;
@@ -644,7 +647,8 @@ namespace rensaRen.UI
                         }
 
                         if (targetItem is MenuGroup
-                            || (targetItem is StackedPanel sp && (sp.Items.Count < 3))) //Нельзя больше 3-х
+                            || (targetItem is StackedPanel sp && (sp.Items.Count < 3) //Нельзя больше 3-х
+                                && dropInfo.InsertPosition.HasFlag(RelativeInsertPosition.TargetItemCenter)))
                         {
                             RemoveFromSource();
                             sourcePlugin.ParentMenuItem = iMenuItem;

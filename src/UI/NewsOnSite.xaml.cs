@@ -53,7 +53,7 @@ namespace rensaRen.UI
             using (var modPlusKey = Registry.CurrentUser.CreateSubKey(@"Software\LanleTro"))
             {
                 using var newsKey = modPlusKey?.CreateSubKey("News");
-                newsKey?.CreateSubKey(_id);
+                using var idKey = newsKey?.CreateSubKey(_id);
             }
 
             TaskbarIcon.GetParentTaskbarIcon(this).CloseBalloon();

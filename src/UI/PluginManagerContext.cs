@@ -604,8 +604,10 @@ namespace rensaRen.UI
                 var plugin = new Plugin(localPluginFile, Product.ProductFor);
                 return plugin;
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                LocalLogger.Add($"[PLUGINMANAGER] ERROR creating plugin from local file ({localPluginFile.File}): {e}");
+                ErrorsLogger.AddException(e);
                 return null;
             }
         }
@@ -706,6 +708,7 @@ namespace rensaRen.UI
                 }
                 if (stream == null || stream.Length == 0)
                 {
+                    stream?.Dispose();
                     // Попытка скачать файл монтажа с другого сервера
                     var fileName = string.IsNullOrEmpty(plugin.AvailableProductVersion)
                         ? $"{plugin.Name}_{plugin.LastVersion}.mpif"
@@ -722,8 +725,11 @@ namespace rensaRen.UI
                 ProgressText = Language.GetItem("msg47") + ": " + plugin.DisplayName + " " +
                                plugin.AvailableProductVersion;
                 await Task.Delay(100);
-                await UpdateInstaller.InstallMpif(stream, false, null, null);
-                stream.Dispose();
+                using (stream)
+                {
+                    if (!await UpdateInstaller.InstallMpif(stream, false, null, null))
+                        throw new Exception("Unpack failed");
+                }
 
                 var localFile = PluginUtils.GetPluginFile(plugin)
                     ?? throw new Exception("Installed file not found");

@@ -160,12 +160,15 @@ namespace rensaRen.UI
             {
                 if (root.ItemContainerGenerator.ContainerFromIndex(i) is not TreeViewItem child) continue;
 
+                var wasExpanded = child.IsExpanded;
                 child.IsExpanded = true;
                 child.UpdateLayout();
 
                 var found = FindContainer(child, item);
                 if (found != null)
                     return found;
+
+                child.IsExpanded = wasExpanded;
             }
 
             return null;
