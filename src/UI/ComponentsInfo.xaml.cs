@@ -196,25 +196,32 @@ namespace rensaRen.UI
                         switch (component.ComponentType)
                         {
                             case ComponentType.AutoUpdater:
-                                foreach (var item in Items.Where(c => c.Name == "AutoUpdater")) item.RemoteVersion = component.Version;
+                                foreach (var item in Items.Where(c => c.Name == "AutoUpdater"))
+                                    item.RemoteVersion = component.Version;
                                 break;
                             case ComponentType.ExtAutocadDlls:
-                                foreach (var item in Items.Where(c => c.Name == "AutocadModule")) item.RemoteVersion = component.Version;
+                                foreach (var item in Items.Where(c => c.Name == "AutocadModule"))
+                                    item.RemoteVersion = component.Version;
                                 break;
                             case ComponentType.ExtRevitDlls:
-                                foreach (var item in Items.Where(c => c.Name == "RevitModule")) item.RemoteVersion = component.Version;
+                                foreach (var item in Items.Where(c => c.Name == "RevitModule"))
+                                    item.RemoteVersion = component.Version;
                                 break;
                             case ComponentType.ExtRengaDlls:
-                                foreach (var item in Items.Where(c => c.Name == "RengaModule")) item.RemoteVersion = component.Version;
+                                foreach (var item in Items.Where(c => c.Name == "RengaModule"))
+                                    item.RemoteVersion = component.Version;
                                 break;
                             case ComponentType.ExtNanocadDlls:
-                                foreach (var item in Items.Where(c => c.Name == "NanocadModule")) item.RemoteVersion = component.Version;
+                                foreach (var item in Items.Where(c => c.Name == "NanocadModule"))
+                                    item.RemoteVersion = component.Version;
                                 break;
                             case ComponentType.Data:
-                                foreach (var item in Items.Where(c => c.Name == "Data")) item.RemoteVersion = component.Version;
+                                foreach (var item in Items.Where(c => c.Name == "Data"))
+                                    item.RemoteVersion = component.Version;
                                 break;
                             case ComponentType.DwgBase:
-                                foreach (var item in Items.Where(c => c.Name == "DwgBase")) item.RemoteVersion = component.Version;
+                                foreach (var item in Items.Where(c => c.Name == "DwgBase"))
+                                    item.RemoteVersion = component.Version;
                                 break;
                         }
                     }

@@ -53,7 +53,7 @@ namespace rensaRen.UI
             using (var modPlusKey = Registry.CurrentUser.CreateSubKey(@"Software\LanleTro"))
             {
                 using var newsKey = modPlusKey?.CreateSubKey("News");
-                using var idKey = newsKey?.CreateSubKey(_id);
+                newsKey?.CreateSubKey(_id)?.Dispose();
             }
 
             TaskbarIcon.GetParentTaskbarIcon(this).CloseBalloon();
