@@ -119,8 +119,8 @@ namespace rensaRen.TimeCheckers
 
                             var strId = Convert.ToString(newsItem.Id);
                             // Local items are always shown. Other scopes are compared by their
-                            // integer value against the user's list, so a filtered item is skipped
-                            // silently.
+                            // integer value against the user's list, so a filtered item is recorded
+                            // as seen without being shown, and the next pass takes the next item.
                             if (showAll || newsItem.Scope == Enums.NewsItemScope.Local ||
                                 userItemNotificationStateIds.Contains((int)newsItem.Scope))
                             {
@@ -148,8 +148,8 @@ namespace rensaRen.TimeCheckers
                                         newsName = newsItem.NameEn;
                                 }
 
-                                // An item with no title in the chosen language shows nothing, but
-                                // the pass still counts as a news result.
+                                // An item with no title in the chosen language shows nothing and
+                                // is recorded as seen, but the pass still counts as a news result.
                                 if (!string.IsNullOrEmpty(newsName))
                                 {
                                     LocalLogger.Add("[NEWSCHECKER] Showing news item id=" + strId);
@@ -157,7 +157,11 @@ namespace rensaRen.TimeCheckers
                                         () => _newsOnSite = new NewsOnSite(newsName, strId, newsItem.Url),
                                         PopupAnimation.None);
                                 }
+                                else
+                                    newsKey?.CreateSubKey(strId)?.Dispose();
                             }
+                            else
+                                newsKey?.CreateSubKey(strId)?.Dispose();
 
                             // The count covers everything the feed returned, including items
                             // already seen or filtered out. For example, three returned items

@@ -50,11 +50,12 @@ namespace rensaRen.TimeCheckers
                     }
                     catch (Exception exception)
                     {
-                        // Cancellation is kept out of the local log, though it still reaches the
-                        // error logger.
+                        // Cancellation is kept out of the local log and the error logger.
                         if (!(exception is OperationCanceledException))
+                        {
                             LocalLogger.Add($"[UPDATEAFTERCLOSINGCHECKER] ERROR: {exception}");
-                        ErrorsLogger.AddException(exception);
+                            ErrorsLogger.AddException(exception);
+                        }
                     }
                 }
             });

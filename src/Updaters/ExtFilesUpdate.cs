@@ -78,6 +78,9 @@ namespace rensaRen.Updaters
                         fileStream = await apiClient.DownloadExtGeneralFile("ExtGeneralFiles.mpif");
                     }
 
+                    // Disposed on every way out, also when the stream is empty or installation throws
+                    using var downloadedStream = fileStream;
+
                     if (fileStream != null && fileStream.Length > 0)
                     {
                         if (await UpdateInstaller.InstallMpif(fileStream, false, null,
@@ -94,8 +97,6 @@ namespace rensaRen.Updaters
                         {
                             LocalLogger.Add("ERROR: failed to unpack ExtGeneralFiles archive");
                         }
-
-                        fileStream.Dispose();
                     }
                     else
                     {

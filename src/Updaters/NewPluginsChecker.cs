@@ -140,7 +140,8 @@ namespace rensaRen.Updaters
                     {
                         var currentVersion = string.Empty;
                         foreach (var availProductExternalVersion in
-                                 remoteFunction.AvailProductExternalVersion.OrderByDescending(v => v))
+                                 remoteFunction.AvailProductExternalVersion.OrderByDescending(
+                                     v => Version.TryParse(v, out var parsed) ? parsed : new Version()))
                         {
                             var version = availProductExternalVersion.Split('.')[0];
                             if (currentVersion == version)

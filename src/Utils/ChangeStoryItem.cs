@@ -316,7 +316,10 @@ namespace rensaRen.Utils
 
             return !string.IsNullOrEmpty(werePath) &&
                    File.Exists(werePath) &&
-                   System.Version.Parse(FileVersionInfo.GetVersionInfo(werePath).FileVersion) >= version;
+                   System.Version.TryParse(
+                       FileVersionInfo.GetVersionInfo(werePath).FileVersion,
+                       out System.Version fileVersion) &&
+                   fileVersion >= version;
         }
     }
 }

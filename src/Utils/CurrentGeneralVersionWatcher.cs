@@ -35,8 +35,9 @@ internal static class CurrentGeneralVersionWatcher
                 InternalBufferSize = 64 * 1024
             };
 
-            // Подписка на создание / удаление файла
+            // Подписка на создание / изменение / удаление файла
             _watcher.Created += OnFileChanged;
+            _watcher.Changed += OnFileChanged;
             _watcher.Deleted += OnFileChanged;
             // Подписка на переименование файла
             _watcher.Renamed += (s, e) =>
@@ -173,7 +174,7 @@ internal static class CurrentGeneralVersionWatcher
         }
     }
 
-    // Обработчик создания / удаления файла (с фильтром по расширению)
+    // Обработчик создания / изменения / удаления файла (с фильтром по расширению)
     private static void OnFileChanged(object sender, FileSystemEventArgs e)
     {
         if (IsValid(e.FullPath))

@@ -47,6 +47,9 @@ public static class FileUtil
 
                 // Если успешно удалён, проверяем, он ли действительно удалён
                 if (!File.Exists(filePath)) return;
+
+                // Файл ещё ожидает удаления - ждём перед следующей попыткой
+                if (attempt < maxAttempts) Thread.Sleep(delayMs);
             }
             catch (Exception ex) when (attempt < maxAttempts)
             {
@@ -61,7 +64,7 @@ public static class FileUtil
             }
         }
 
-        if (throwOnFailure && lastException != null)
+        if (throwOnFailure)
         {
             throw new IOException(
                 $"Не удалось удалить файл '{filePath}' после {maxAttempts} попыток", lastException);

@@ -76,7 +76,8 @@ namespace rensaRen.Utils
 
             if (productFor == ProductFor.AutoCAD || productFor == ProductFor.Revit)
             {
-                if (Registry.CurrentUser.OpenSubKey($@"Software\ModPlus\Adaptation\{productFor}") != null)
+                using var adaptationKey = Registry.CurrentUser.OpenSubKey($@"Software\ModPlus\Adaptation\{productFor}");
+                if (adaptationKey != null)
                 {
                     SaveMenuToRegistry(productFor.ToString(), menuXElement);
                     LocalLogger.Add($"Menu for {productFor} also saved to registry (backward compatibility)");
@@ -415,7 +416,7 @@ namespace rensaRen.Utils
                                                     continue;
 
                                                 functionOrderString += subName + "$";
-                                                functionKey?.CreateSubKey(subName);
+                                                functionKey?.CreateSubKey(subName)?.Dispose();
                                             }
 
                                             functionKey?.SetValue("Order", functionOrderString.TrimEnd('$'));
@@ -439,7 +440,7 @@ namespace rensaRen.Utils
                                                 continue;
 
                                             stackedPanelOrderString += subName + "$";
-                                            stackedPanelKey?.CreateSubKey(subName);
+                                            stackedPanelKey?.CreateSubKey(subName)?.Dispose();
                                         }
 
                                         stackedPanelKey?.SetValue("Order",
@@ -476,7 +477,7 @@ namespace rensaRen.Utils
                         {
                             if (string.IsNullOrEmpty(gName))
                                 continue;
-                            var keyGroup = openKey.OpenSubKey(gName);
+                            using var keyGroup = openKey.OpenSubKey(gName);
                             if (keyGroup == null || keyGroup.SubKeyCount == 0)
                                 continue;
 
@@ -500,7 +501,7 @@ namespace rensaRen.Utils
                                         if (funName.StartsWith("StkPanel_"))
                                         {
                                             var stackedPanel = new XElement("StackedPanel");
-                                            var eStackedPanel = keyGroup.OpenSubKey(funName);
+                                            using var eStackedPanel = keyGroup.OpenSubKey(funName);
                                             if (eStackedPanel != null)
                                             {
                                                 if (eStackedPanel.GetValue("Order", string.Empty) is string
@@ -528,7 +529,7 @@ namespace rensaRen.Utils
                                         {
                                             var function = new XElement("Function");
                                             function.SetAttributeValue("Name", funName);
-                                            var functionKey = keyGroup.OpenSubKey(funName);
+                                            using var functionKey = keyGroup.OpenSubKey(funName);
                                             if (functionKey?.GetValue("WH") is string wh && !string.IsNullOrEmpty(wh))
                                             {
                                                 function.SetAttributeValue("WH", wh);

@@ -123,6 +123,11 @@ namespace rensaRen.Utils
             if (string.IsNullOrEmpty(address.DisplayName))
                 return "<" + address.Address + ">";
 
+            // ASCII-имя идёт строкой в кавычках (RFC 5322), чтобы запятая или точка не делили адрес
+            if (address.DisplayName.All(c => c < 128))
+                return "\"" + address.DisplayName.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\" <" +
+                       address.Address + ">";
+
             return EncodeHeaderValue(address.DisplayName) + " <" + address.Address + ">";
         }
 
@@ -155,7 +160,11 @@ namespace rensaRen.Utils
 
             foreach (var ch in value)
             {
-                var charLength = Encoding.UTF8.GetByteCount(ch.ToString());
+                // Суррогатная пара считается целиком на старшей половине и не разрывается
+                // между encoded-word
+                var charLength = char.IsLowSurrogate(ch) ? 0
+                    : char.IsHighSurrogate(ch) ? 4
+                    : Encoding.UTF8.GetByteCount(ch.ToString());
                 if (currentLength + charLength > 45)
                 {
                     AppendEncodedWord(sb, current.ToString());

@@ -36,7 +36,7 @@ namespace rensaRen.Utils
             {
                 await UiThread.InvokeAsync(() =>
                 {
-                    _win.Activate();
+                    _win?.Activate();
                 });
             }
 

@@ -233,6 +233,10 @@ internal sealed class PluginFileCache : IDisposable
             }
 
             _cache = newCache;
+
+            // The watcher removed files deleted during the scan from the old map only
+            foreach (var path in newCache.Keys.Where(p => !File.Exists(p)))
+                newCache.TryRemove(path, out _);
         }
         catch (Exception)
         {

@@ -33,6 +33,16 @@ namespace rensaRen.Tests
             }
         }
 
+        [Fact]
+        public void AsciiDisplayNameIsQuotedSoItsCommaDoesNotSplitTheAddress()
+        {
+            var to = new MailAddress("reports@example.test");
+            using (var message = new MailMessage(new MailAddress("user@example.test", "Last, First"), to))
+            {
+                Assert.StartsWith("From: \"Last, First\" <user@example.test>\r\n", MimeBuilder.Build(message));
+            }
+        }
+
         private static byte[] Decode(string part) =>
             Convert.FromBase64String(part.Substring(part.IndexOf("\r\n\r\n", StringComparison.Ordinal) + 4).Trim());
     }
