@@ -39,8 +39,10 @@ namespace rensaRen.TimeCheckers
                     catch (Exception exception)
                     {
                         if (!(exception is OperationCanceledException))
+                        {
                             LocalLogger.Add($"[BYTIMEUPDATESCHECKER] ERROR: {exception}");
-                        ErrorsLogger.AddException(exception);
+                            ErrorsLogger.AddException(exception);
+                        }
                     }
                 }
             });

@@ -38,8 +38,10 @@ namespace rensaRen.TimeCheckers
                     catch (Exception exception)
                     {
                         if (!(exception is OperationCanceledException))
+                        {
                             LocalLogger.Add($"[EXTFILESCHECKER] ERROR: {exception}");
-                        ErrorsLogger.AddException(exception);
+                            ErrorsLogger.AddException(exception);
+                        }
                     }
                 }
             });

@@ -48,8 +48,10 @@ namespace rensaRen.TimeCheckers
                     catch (Exception exception)
                     {
                         if (!(exception is OperationCanceledException))
+                        {
                             LocalLogger.Add($"[NEWPRODUCTSCHECKER] ERROR: {exception}");
-                        ErrorsLogger.AddException(exception);
+                            ErrorsLogger.AddException(exception);
+                        }
                     }
                 }
             });

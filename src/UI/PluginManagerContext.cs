@@ -535,7 +535,8 @@ namespace rensaRen.UI
                     continue;
 
                 // последняя версия Product
-                foreach (var availProductExternalVersion in pluginDto.AvailProductExternalVersion.OrderByDescending(s => s))
+                foreach (var availProductExternalVersion in pluginDto.AvailProductExternalVersion
+                             .OrderByDescending(s => Version.TryParse(s, out var v) ? v : new Version()).ThenByDescending(s => s))
                 {
                     if (ProductHelpers.IsPluginVersionMatchProductVersion(
                             availProductExternalVersion, productVersion.Name, Product.Name))
