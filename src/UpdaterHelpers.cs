@@ -257,14 +257,14 @@ namespace rensaRen
                     // в этом же продукте
                     if (remotePlugin.AvailProductExternalVersion.Any())
                     {
-                        double? minVersion = remotePlugin.AvailProductExternalVersion.Select(nn)
+                        double? minVersion = remotePlugin.AvailProductExternalVersion.Select(ParseNullableDouble)
                             .Where(v => v.HasValue)
                             .DefaultIfEmpty().Min();
                         if (minVersion.HasValue)
                         {
                             double? maxCurrentPluginExternalVersion = productStorage
                                 .GetExternalVersions(remotePlugin.ProductFor.ToString(), true)
-                                .Select(nn)
+                                .Select(ParseNullableDouble)
                                 .Where(v => v.HasValue)
                                 .DefaultIfEmpty().Max();
                             if (maxCurrentPluginExternalVersion.HasValue
@@ -279,7 +279,7 @@ namespace rensaRen
             }
         }
 
-        internal static double? nn(string v)
+        internal static double? ParseNullableDouble(string v)
         {
             return double.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out var d) ? d : (double?)null;
         }
