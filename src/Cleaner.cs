@@ -477,12 +477,12 @@ namespace rensaRen
                 "System.Numerics.Vectors.dll", "System.Runtime.CompilerServices.Unsafe.dll"
             };
             // check ModPlusAPI
-            var curConfig = Path.Combine(UpdaterSettings.CurDir, "Extensions", "ModPlusAPI.dll");
-            if (!File.Exists(curConfig))
+            var apiDll = Path.Combine(UpdaterSettings.CurDir, "Extensions", "ModPlusAPI.dll");
+            if (!File.Exists(apiDll))
                 return;
 
             // if ModPlusAPI version is not greater than 29.0.0.0 — can't delete dlls because it depends on ClosedXML
-            if (Version.Parse(FileVersionInfo.GetVersionInfo(curConfig).FileVersion) <= Version.Parse("29.0.0.0"))
+            if (Version.Parse(FileVersionInfo.GetVersionInfo(apiDll).FileVersion) <= Version.Parse("29.0.0.0"))
                 return;
 
             // if mprExportToExcel version is not greater than 2.1.3.0 — can't delete dlls because this plugin depends on ClosedXML

@@ -282,11 +282,11 @@ public static class Proxy
             return uri;
         }
 
-        if (!TryParsePort(port, out var defaultPort))
+        if (!TryParsePort(port, out var parsedPort))
             throw new InvalidOperationException($"Порт прокси '{port}' имеет неверный формат. "
                                                 + "Ожидается целое число в диапазоне 1..65535.");
 
-        if (!Uri.TryCreate($"http://{address}:{defaultPort}", UriKind.Absolute, out uri))
+        if (!Uri.TryCreate($"http://{address}:{parsedPort}", UriKind.Absolute, out uri))
             throw new InvalidOperationException($"Не удалось разобрать адрес прокси '{address}' с портом '{port}'. "
                 + "Проверьте корректность настроек прокси (ожидается формат вида 'proxy.company.local').");
 

@@ -82,17 +82,17 @@ internal class UpdateInstaller
                 lastException = null;
                 await Task.Delay(2000);
             }
-            catch (InvalidDataException iid)
+            catch (InvalidDataException dataEx)
             {
-                LocalLogger.Add($"Corrupted archive during unpack (attempt {tryCount}/3), will retry: {iid.Message}");
+                LocalLogger.Add($"Corrupted archive during unpack (attempt {tryCount}/3), will retry: {dataEx.Message}");
                 lastException = null;
                 await Task.Delay(2000);
             }
-            catch (Exception te)
+            catch (Exception ex)
             {
-                LocalLogger.Add($"Unexpected error during unpack (attempt {tryCount}/3), will retry: {te}");
-                lastException = te;
-                firstException ??= te;
+                LocalLogger.Add($"Unexpected error during unpack (attempt {tryCount}/3), will retry: {ex}");
+                lastException = ex;
+                firstException ??= ex;
                 await Task.Delay(2000);
             }
         }

@@ -185,7 +185,7 @@ namespace rensaRen
                             log.Add("Check connection");
                             LocalLogger.Add("Connection check passed");
 
-                            Language.DownloadLanguages(out var filesLanguageDownloadedExceptTryResources);
+                            Language.DownloadLanguages(out var hasAnyLocalLanguageFiles);
 
                             log.Add("Download languages");
                             LocalLogger.Add("Languages downloaded");
