@@ -502,8 +502,7 @@ public class NotifyIconViewModel : IDisposable, INotifyPropertyChanged
             _menuManagerWindow = new MenuManagerWindow();
             // The context receives the window it belongs to, and the window then uses that context
             // as its DataContext.
-            var c = new MenuManagerContext(_menuManagerWindow, initialProduct);
-            _menuManagerWindow.DataContext = c;
+            _menuManagerWindow.DataContext = new MenuManagerContext(_menuManagerWindow, initialProduct);
             _menuManagerWindow.Closed += (_, _) =>
             {
                 _menuManagerWindow = null;
@@ -561,7 +560,7 @@ public class NotifyIconViewModel : IDisposable, INotifyPropertyChanged
     public string? RemoteGeneralVersion =>
         _isRequestingRemoteGeneralVersion
             ? _requestingPlaceholder
-            : (string?)_remoteGeneralVersion;
+            : _remoteGeneralVersion;
 
     /// <summary>
     /// Like the current version pair, this and the next property are complementary: the error link

@@ -390,11 +390,8 @@ namespace rensaRen
 
                             // Новые плагины для обновления меню
                             var pluginInstallItems = UpdateItemsData.UpdateItems.OfType<PluginInstallItem>().ToList();
-                                // The extension file result is kept in extGeneralFilesUpdated; the
-                                // same variable is then reused for the menu result.
-                                var updateCuiResult = await new ExtFilesUpdate()
+                                var extGeneralFilesUpdated = await new ExtFilesUpdate()
                                     .UpdateExtGeneralFiles(apiClient, storageClient, components);
-                                var extGeneralFilesUpdated = updateCuiResult;
                                 log.Add("Update extensions");
                                 LocalLogger.Add(
                                     $"Extension general files updated: {extGeneralFilesUpdated}");
@@ -403,9 +400,8 @@ namespace rensaRen
                                 log.Add("Invoke update CUI");
                                 // True only when menu rebuilding is turned off in settings and new
                                 // plugins were installed; every other path returns false.
-                                updateCuiResult = await UpdateCui(pluginInstallItems, dependencyAppsOpen, quiet,
+                                var menuNotBuild = await UpdateCui(pluginInstallItems, dependencyAppsOpen, quiet,
                                     progressWindow, log);
-                                var menuNotBuild = updateCuiResult;
                                 log.Add("Update CUI");
                                 LocalLogger.Add($"CUI updated (menu needs manual rebuild: {menuNotBuild})");
 
