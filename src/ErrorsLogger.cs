@@ -15,6 +15,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Mail;
+using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading.Tasks;
@@ -25,9 +26,6 @@ using rensaRen.Web;
 using rensaRen.Web.Dto;
 using rensaRen.Web.Models.Exceptions;
 using Newtonsoft.Json;
-using SocketExceptionWin = System.Net.Sockets.SocketException;
-using Task = System.Threading.Tasks.Task;
-using TaskCanceledException = System.Threading.Tasks.TaskCanceledException;
 
 namespace rensaRen
 {
@@ -545,8 +543,8 @@ namespace rensaRen
                 || exception is WebException
                 || exception is UriFormatException
                 || exception is JsonReaderException
-                || exception is SocketExceptionWin
-                || exception.InnerException is SocketExceptionWin)
+                || exception is SocketException
+                || exception.InnerException is SocketException)
             {
                 return false;
             }
