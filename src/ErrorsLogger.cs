@@ -496,7 +496,7 @@ namespace rensaRen
                 LocalLogger.AddThrottled(
                     "errorslogger:out-of-memory",
                     $"OutOfMemoryException, not sent: process memory is below the threshold " +
-                    $"({1024L} MB). Memory: {snapshot}{NewLine}{exception}");
+                    $"(1024 MB). Memory: {snapshot}{NewLine}{exception}");
                 return true;
             }
 
