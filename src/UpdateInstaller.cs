@@ -64,7 +64,7 @@ internal class UpdateInstaller
             catch (UnauthorizedAccessException)
             {
                 // При отказе в доступе повторные попытки не делаются, доступ к каталогу считается закрытым
-                LocalLogger.Add("Unpack failed: access denied to a file (ACL stricter than folder). " + "ModPlus folder access disabled. " + $"({exceptionAdditionalInfo})");
+                LocalLogger.Add($"Unpack failed: access denied to a file (ACL stricter than folder). ModPlus folder access disabled. ({exceptionAdditionalInfo})");
                 UpdaterHelpers.HasAccessToModPlusFolder = false;
                 return false;
             }
@@ -107,7 +107,7 @@ internal class UpdateInstaller
                 : $"{Environment.NewLine}{Environment.NewLine}Первая из {tryCount} попыток упала иначе: {firstException?.Message}";
             ErrorsLogger.AddException(
                 new Exception($"Ошибка при распаковке: {lastException.Message}{firstAttemptInfo}{Environment.NewLine}" +
-                              $"{Environment.NewLine}Stream length: {streamLength}" + $"{Environment.NewLine}" +
+                              $"{Environment.NewLine}Stream length: {streamLength}{Environment.NewLine}" +
                               $"{Environment.NewLine}{exceptionAdditionalInfo}{Environment.NewLine}" +
                               $"{Environment.NewLine}{lastException.StackTrace}"),
                 null);
@@ -115,7 +115,7 @@ internal class UpdateInstaller
         else
         {
             LocalLogger.Add(
-                $"ERROR: unpack failed after {tryCount} attempts, no exception captured " + $"(likely IO error or corrupted archive) ({exceptionAdditionalInfo})");
+                $"ERROR: unpack failed after {tryCount} attempts, no exception captured (likely IO error or corrupted archive) ({exceptionAdditionalInfo})");
         }
 
         return false;
