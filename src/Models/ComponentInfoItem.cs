@@ -17,12 +17,12 @@ namespace rensaRen.Models
         /// Инициализирует новый экземпляр класса <see cref="ComponentInfoItem"/>
         /// </summary>
         /// <param name="name">Имя компонента</param>
-        /// <param name="title">Отображаемое имя</param>
+        /// <param name="localName">Отображаемое имя</param>
         /// <param name="version">Установленная версия или null, если компонент не установлен</param>
-        public ComponentInfoItem(string name, string title, Version version)
+        public ComponentInfoItem(string name, string localName, Version version)
         {
             Name = name;
-            LocalName = title;
+            LocalName = localName;
             Version = version;
             ProductVersions = new List<string>();
         }
