@@ -447,28 +447,28 @@ internal class Plugin : ObservableObject, IMenuItem
             return;
         }
 
-        using (var u = Registry.CurrentUser.CreateSubKey(@"Software\LanleTro"))
+        using (var companyKey = Registry.CurrentUser.CreateSubKey(@"Software\LanleTro"))
         {
-            using (var p = u?.CreateSubKey("Plugins"))
+            using (var pluginsKey = companyKey?.CreateSubKey("Plugins"))
             {
-                using (var n = p?.CreateSubKey(Name))
+                using (var pluginKey = pluginsKey?.CreateSubKey(Name))
                 {
                     if (!string.IsNullOrEmpty(AvailableProductVersion))
                     {
-                        using (var r = n?.CreateSubKey(AvailableProductVersion))
+                        using (var versionKey = pluginKey?.CreateSubKey(AvailableProductVersion))
                         {
                             if (onOff)
-                                r?.SetValue("OnOff", OnOff.ToString(), RegistryValueKind.String);
+                                versionKey?.SetValue("OnOff", OnOff.ToString(), RegistryValueKind.String);
                             if (canAddToRibbon)
-                                r?.SetValue("CanAddToRibbon", CanAddToRibbon.ToString(), RegistryValueKind.String);
+                                versionKey?.SetValue("CanAddToRibbon", CanAddToRibbon.ToString(), RegistryValueKind.String);
                         }
                     }
                     else
                     {
                         if (onOff)
-                            n?.SetValue("OnOff", OnOff.ToString(), RegistryValueKind.String);
+                            pluginKey?.SetValue("OnOff", OnOff.ToString(), RegistryValueKind.String);
                         if (canAddToRibbon)
-                            n?.SetValue("CanAddToRibbon", CanAddToRibbon.ToString(), RegistryValueKind.String);
+                            pluginKey?.SetValue("CanAddToRibbon", CanAddToRibbon.ToString(), RegistryValueKind.String);
                     }
                 }
             }
