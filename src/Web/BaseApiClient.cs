@@ -68,7 +68,7 @@ namespace rensaRen.Web
                 LastPingException = e;
             }
 
-            return 400;
+            return (int)HttpStatusCode.BadRequest;
         }
 
         /// <summary>
