@@ -377,13 +377,13 @@ namespace rensaRen.Updaters
         /// <summary>
         /// Reads the three path keys from any IPluginData item.
         /// </summary>
-        private static string GetPluginFileFile(IPluginData plugin) => GetPluginFile(plugin.Name, plugin.AvailProductExternalVersion, plugin.ProductFor);
+        private static string GetPluginFile(IPluginData plugin) => GetPluginFile(plugin.Name, plugin.AvailProductExternalVersion, plugin.ProductFor);
 
         private static bool PluginFileExists(IPluginData plugin)
         {
             // GetPluginFile returns an empty string when the file is missing, and File.Exists of
             // an empty string is false, so a missing file gives false.
-            return File.Exists(GetPluginFileFile(plugin));
+            return File.Exists(GetPluginFile(plugin));
         }
 
         private static bool AddInstalledPluginToRegistry(PluginInstallItem pluginInstallItem)
