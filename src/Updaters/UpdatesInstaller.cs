@@ -105,7 +105,6 @@ namespace rensaRen.Updaters
 
                 try
                 {
-                    Stream stream;
                     // Items of any other type, such as UpdaterUpdateItem, match no case, keep no
                     // stream and are left to the server pass.
                     switch (updateItem)
@@ -117,20 +116,18 @@ namespace rensaRen.Updaters
                         case PluginInstallItem pluginInstall:
                             // Plugins are looked up by product, product external version, plugin
                             // name and plugin version.
-                            stream = await _storageClient.DownloadPluginMpif(
+                            updateItem.Stream = await _storageClient.DownloadPluginMpif(
                                 pluginInstall.ProductFor.ToString(),
                                 pluginInstall.AvailProductExternalVersion,
                                 pluginInstall.Name,
                                 pluginInstall.Version);
-                            updateItem.Stream = stream;
                             break;
                         case PluginUpdateItem pluginUpdate:
-                            stream = await _storageClient.DownloadPluginMpif(
+                            updateItem.Stream = await _storageClient.DownloadPluginMpif(
                                 pluginUpdate.ProductFor.ToString(),
                                 pluginUpdate.AvailProductExternalVersion,
                                 pluginUpdate.Name,
                                 pluginUpdate.Version);
-                            updateItem.Stream = stream;
                             break;
                     }
 
