@@ -356,14 +356,12 @@ namespace rensaRen.Updaters
         /// </summary>
         public static string GetPluginFile(string name, string availProductExternalVersion, Enums.ProductFor productFor)
         {
-            string pluginFile = Path.Combine(new string[]
-            {
+            string pluginFile = Path.Combine(
                 UpdaterSettings.CurDir,
                 "Functions",
                 productFor.ToString(),
                 name,
-                $"{name}_{availProductExternalVersion}.dll"
-            });
+                $"{name}_{availProductExternalVersion}.dll");
             if (File.Exists(pluginFile))
                 return pluginFile;
 
