@@ -37,9 +37,9 @@ public static class FolderAccessChecker
         var testFile = Path.Combine(directory, $"write_test_{Guid.NewGuid():N}.tmp");
         try
         {
-            using (var _ = new FileStream(testFile, FileMode.CreateNew, FileAccess.Write, FileShare.None))
+            using (var stream = new FileStream(testFile, FileMode.CreateNew, FileAccess.Write, FileShare.None))
             {
-                _.WriteByte(0); // гарантируем реальный доступ на запись
+                stream.WriteByte(0); // гарантируем реальный доступ на запись
             }
 
             File.Delete(testFile);
