@@ -48,15 +48,15 @@ namespace rensaRen.Updaters
         {
             if (IgnoreMessageForProduct(updateItem.ProductFor.ToString())) return;
 
-            var existingItems = _installedFunctionsUpdates.FirstOrDefault(f =>
+            var existingItem = _installedFunctionsUpdates.FirstOrDefault(f =>
                 f.Name == updateItem.Name && f.Product == updateItem.ProductFor);
-            if (existingItems == null)
+            if (existingItem == null)
             {
                 _installedFunctionsUpdates.Add(new Function(updateItem));
             }
-            else if (!existingItems.ProductVersions.Contains(updateItem.AvailProductExternalVersion))
+            else if (!existingItem.ProductVersions.Contains(updateItem.AvailProductExternalVersion))
             {
-                existingItems.ProductVersions.Add(updateItem.AvailProductExternalVersion);
+                existingItem.ProductVersions.Add(updateItem.AvailProductExternalVersion);
             }
         }
 
@@ -67,15 +67,15 @@ namespace rensaRen.Updaters
         {
             if (IgnoreMessageForProduct(updateItem.ProductFor.ToString())) return;
 
-            var existingItems = _installedNewFunctions.FirstOrDefault(f =>
+            var existingItem = _installedNewFunctions.FirstOrDefault(f =>
                 f.Name == updateItem.Name && f.Product == updateItem.ProductFor);
-            if (existingItems == null)
+            if (existingItem == null)
             {
                 _installedNewFunctions.Add(new Function(updateItem));
             }
-            else if (!existingItems.ProductVersions.Contains(updateItem.AvailProductExternalVersion))
+            else if (!existingItem.ProductVersions.Contains(updateItem.AvailProductExternalVersion))
             {
-                existingItems.ProductVersions.Add(updateItem.AvailProductExternalVersion);
+                existingItem.ProductVersions.Add(updateItem.AvailProductExternalVersion);
             }
         }
 
@@ -129,11 +129,11 @@ namespace rensaRen.Updaters
             if (sb.Length == 0)
                 return string.Empty;
 
-            var openFiles = DependencyAppsWorkStatus.GetInfo();
-            if (openFiles.IsAnyOpen)
+            var openApps = DependencyAppsWorkStatus.GetInfo();
+            if (openApps.IsAnyOpen)
             {
                 sb.AppendLine();
-                sb.AppendLine(string.Format(Language.GetItem("msg55"), openFiles.GetNames()));
+                sb.AppendLine(string.Format(Language.GetItem("msg55"), openApps.GetNames()));
             }
 
             return sb.ToString();
