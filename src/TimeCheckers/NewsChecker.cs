@@ -90,11 +90,9 @@ namespace rensaRen.TimeCheckers
                     return CheckResult.DispatcherIsBusy;
 
                 // Check showed news
-                var lanleTroKey = Registry.CurrentUser.CreateSubKey("Software\\LanleTro");
-                using (lanleTroKey)
+                using (var lanleTroKey = Registry.CurrentUser.CreateSubKey("Software\\LanleTro"))
                 {
-                    var newsKey = lanleTroKey?.CreateSubKey("News");
-                    using (newsKey)
+                    using (var newsKey = lanleTroKey?.CreateSubKey("News"))
                     {
                         listOfShowedIds = new List<long>();
                         if (newsKey != null)
