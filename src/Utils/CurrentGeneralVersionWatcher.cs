@@ -14,7 +14,7 @@ internal static class CurrentGeneralVersionWatcher
     // Буфер ожидания нового изменения перед пересчётом
     private static readonly TimeSpan DebounceDelay = TimeSpan.FromSeconds(2);
     private static readonly object CalculationLock = new();
-    private static readonly object _lock = new();
+    private static readonly object DebounceLock = new();
     private static FileSystemWatcher _watcher;
     private static CancellationTokenSource _debounceCts;
     private static Task _calculationTask;
@@ -62,7 +62,7 @@ internal static class CurrentGeneralVersionWatcher
         _watcher?.Dispose();
         _watcher = null;
 
-        lock (_lock)
+        lock (DebounceLock)
         {
             _debounceCts?.Cancel();
             _debounceCts?.Dispose();
@@ -184,7 +184,7 @@ internal static class CurrentGeneralVersionWatcher
     /// <summary>Запланировать отложенный пересчёт после паузы в изменении файлов </summary>
     private static void ScheduleRecalculation()
     {
-        lock (_lock)
+        lock (DebounceLock)
         {
             // Отмена предыдущего таймера ожидания
             _debounceCts?.Cancel();
