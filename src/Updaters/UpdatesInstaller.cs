@@ -105,7 +105,6 @@ namespace rensaRen.Updaters
 
                 try
                 {
-                    Stream stream;
                     // Items of any other type, such as UpdaterUpdateItem, match no case, keep no
                     // stream and are left to the server pass.
                     switch (updateItem)
@@ -117,20 +116,18 @@ namespace rensaRen.Updaters
                         case PluginInstallItem pluginInstall:
                             // Plugins are looked up by product, product external version, plugin
                             // name and plugin version.
-                            stream = await _storageClient.DownloadPluginMpif(
+                            updateItem.Stream = await _storageClient.DownloadPluginMpif(
                                 pluginInstall.ProductFor.ToString(),
                                 pluginInstall.AvailProductExternalVersion,
                                 pluginInstall.Name,
                                 pluginInstall.Version);
-                            updateItem.Stream = stream;
                             break;
                         case PluginUpdateItem pluginUpdate:
-                            stream = await _storageClient.DownloadPluginMpif(
+                            updateItem.Stream = await _storageClient.DownloadPluginMpif(
                                 pluginUpdate.ProductFor.ToString(),
                                 pluginUpdate.AvailProductExternalVersion,
                                 pluginUpdate.Name,
                                 pluginUpdate.Version);
-                            updateItem.Stream = stream;
                             break;
                     }
 
@@ -359,14 +356,12 @@ namespace rensaRen.Updaters
         /// </summary>
         public static string GetPluginFile(string name, string availProductExternalVersion, Enums.ProductFor productFor)
         {
-            string pluginFile = Path.Combine(new string[]
-            {
+            string pluginFile = Path.Combine(
                 UpdaterSettings.CurDir,
                 "Functions",
                 productFor.ToString(),
                 name,
-                $"{name}_{availProductExternalVersion}.dll"
-            });
+                $"{name}_{availProductExternalVersion}.dll");
             if (File.Exists(pluginFile))
                 return pluginFile;
 
@@ -377,13 +372,13 @@ namespace rensaRen.Updaters
         /// <summary>
         /// Reads the three path keys from any IPluginData item.
         /// </summary>
-        private static string GetPluginFileFile(IPluginData plugin) => GetPluginFile(plugin.Name, plugin.AvailProductExternalVersion, plugin.ProductFor);
+        private static string GetPluginFile(IPluginData plugin) => GetPluginFile(plugin.Name, plugin.AvailProductExternalVersion, plugin.ProductFor);
 
         private static bool PluginFileExists(IPluginData plugin)
         {
             // GetPluginFile returns an empty string when the file is missing, and File.Exists of
             // an empty string is false, so a missing file gives false.
-            return File.Exists(GetPluginFileFile(plugin));
+            return File.Exists(GetPluginFile(plugin));
         }
 
         private static bool AddInstalledPluginToRegistry(PluginInstallItem pluginInstallItem)
