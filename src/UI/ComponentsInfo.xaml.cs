@@ -167,7 +167,7 @@ namespace rensaRen.UI
                 Items.Add(data);
 
                 var dwgBaseFile = Path.Combine(UpdaterSettings.DwgBaseDirectory, "mpDwgBase.xml");
-                var dwgBase = new ComponentInfoItem("DwgBase", rensaRen.Language.GetItem("h35"), (Version)null);
+                var dwgBase = new ComponentInfoItem("DwgBase", rensaRen.Language.GetItem("h35"), null);
                 if (File.Exists(dwgBaseFile))
                 {
                     string dwgBaseVersion = XDocument.Load(dwgBaseFile).Root?.Attribute("version")?.Value;
