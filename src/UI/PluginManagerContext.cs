@@ -602,8 +602,7 @@ namespace rensaRen.UI
         {
             try
             {
-                var plugin = new Plugin(localPluginFile, Product.ProductFor);
-                return plugin;
+                return new Plugin(localPluginFile, Product.ProductFor);
             }
             catch (Exception e)
             {
