@@ -122,10 +122,10 @@ namespace rensaRen.UI
                     rensaRen.Language.GetItem("c2"),
                     Assembly.GetExecutingAssembly().GetName().Version));
 
-                var extensionDirs = Directory.GetFiles(
+                var extensionFiles = Directory.GetFiles(
                     UpdaterSettings.ExtensionsDirectory, "*.dll", SearchOption.TopDirectoryOnly);
 
-                var autocadModuleFile = extensionDirs
+                var autocadModuleFile = extensionFiles
                     .LastOrDefault(
                         f => f.ToLower().Contains("modplus_")
                              && !f.ToLower().Contains("modplus_revit_")
@@ -138,21 +138,21 @@ namespace rensaRen.UI
                     File.Exists(autocadModuleFile) ? Version.Parse(FileVersionInfo.GetVersionInfo(autocadModuleFile).FileVersion) : null);
                 Items.Add(autocadModule);
 
-                var revitModuleFile = extensionDirs.LastOrDefault(f => f.ToLower().Contains("modplus_revit_")) ?? string.Empty;
+                var revitModuleFile = extensionFiles.LastOrDefault(f => f.ToLower().Contains("modplus_revit_")) ?? string.Empty;
                 var revitModule = new ComponentInfoItem(
                     "RevitModule",
                     rensaRen.Language.GetItem("c4"),
                     File.Exists(revitModuleFile) ? Version.Parse(FileVersionInfo.GetVersionInfo(revitModuleFile).FileVersion) : null);
                 Items.Add(revitModule);
 
-                var rengaModuleFile = extensionDirs.LastOrDefault(f => f.ToLower().Contains("modplus_renga_")) ?? string.Empty;
+                var rengaModuleFile = extensionFiles.LastOrDefault(f => f.ToLower().Contains("modplus_renga_")) ?? string.Empty;
                 var rengaModule = new ComponentInfoItem(
                     "RengaModule",
                     rensaRen.Language.GetItem("c5"),
                     File.Exists(rengaModuleFile) ? Version.Parse(FileVersionInfo.GetVersionInfo(rengaModuleFile).FileVersion) : null);
                 Items.Add(rengaModule);
 
-                var nanocadModuleFile = extensionDirs.LastOrDefault(f => f.ToLower().Contains("modplus_nanocad_")) ?? string.Empty;
+                var nanocadModuleFile = extensionFiles.LastOrDefault(f => f.ToLower().Contains("modplus_nanocad_")) ?? string.Empty;
                 var nanocadModule = new ComponentInfoItem(
                     "NanocadModule",
                     rensaRen.Language.GetItem("c8"),
@@ -281,7 +281,7 @@ namespace rensaRen.UI
                                 var existedItem = plugins.FirstOrDefault(p => p.LocalName == localName && p.Version == version);
                                 if (existedItem == null)
                                 {
-                                    var cType = new ComponentInfoItem(
+                                    var newItem = new ComponentInfoItem(
                                         plugin.Name,
                                         localName,
                                         version,
@@ -289,8 +289,8 @@ namespace rensaRen.UI
                                     {
                                         RemoteVersion = plugin.Version
                                     };
-                                    cType.ProductVersions.Add(availPrdVersion);
-                                    plugins.Add(cType);
+                                    newItem.ProductVersions.Add(availPrdVersion);
+                                    plugins.Add(newItem);
                                 }
                                 else
                                 {
@@ -336,7 +336,7 @@ namespace rensaRen.UI
                 var plFor = new[] { ProductFor.AutoCAD, ProductFor.Revit, ProductFor.Renga, ProductFor.nanoCAD };
                 foreach (var pf in plFor)
                 {
-                    var anyProduct = HasPrds(productStorage, pf);
+                    var anyProduct = HasProducts(productStorage, pf);
                     if (anyProduct)
                     {
                         var noPublishedPlugins = PluginUtils.GetLocalPluginFiles(pf);
@@ -356,7 +356,7 @@ namespace rensaRen.UI
                                 }
                                 else
                                 {
-                                    var cType = new ComponentInfoItem(
+                                    var newItem = new ComponentInfoItem(
                                         localFile.Name,
                                         localName,
                                         localFile.Version,
@@ -365,17 +365,17 @@ namespace rensaRen.UI
                                         NotPublished = true
                                     };
                                     if (!string.IsNullOrEmpty(localFile.ProductVersion))
-                                        cType.ProductVersions.Add(localFile.ProductVersion);
-                                    plugins.Add(cType);
+                                        newItem.ProductVersions.Add(localFile.ProductVersion);
+                                    plugins.Add(newItem);
                                 }
                             }
                         }
                     }
                 }
 
-                foreach (var kv in plugins.OrderBy(p => p.ProductFor).ThenBy(p => p.Title))
+                foreach (var item in plugins.OrderBy(p => p.ProductFor).ThenBy(p => p.Title))
                 {
-                    Items.Add(kv);
+                    Items.Add(item);
                 }
             }
             catch (Exception exception)
@@ -429,7 +429,7 @@ namespace rensaRen.UI
             }
         }
 
-        private static bool HasPrds(ProductStorage productStorage, ProductFor pf)
+        private static bool HasProducts(ProductStorage productStorage, ProductFor pf)
         {
             switch (pf)
             {
