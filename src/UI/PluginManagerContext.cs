@@ -653,7 +653,7 @@ namespace rensaRen.UI
             try
             {
                 LocalLogger.Add($"[PLUGINMANAGER] Install started: {pluginsToInstall.Count} plugin(s)");
-                var plugShowDialog = new List<string>();
+                var failedPlugins = new List<string>();
                 var installed = new List<Plugin>();
                 ProgressMaximum = pluginsToInstall.Count;
                 foreach (var plugin in pluginsToInstall)
@@ -663,20 +663,20 @@ namespace rensaRen.UI
                     if (await InstallSinglePlugin(plugin))
                         installed.Add(plugin);
                     else
-                        plugShowDialog.Add(plugin.DisplayName + " " + plugin.AvailableProductVersion);
+                        failedPlugins.Add(plugin.DisplayName + " " + plugin.AvailableProductVersion);
                 }
 
-                LocalLogger.Add($"[PLUGINMANAGER] Install finished: {installed.Count} installed, {plugShowDialog.Count} failed");
+                LocalLogger.Add($"[PLUGINMANAGER] Install finished: {installed.Count} installed, {failedPlugins.Count} failed");
 
                 if (installed.Count > 0)
                     await RebuildMenusAfterInstall(installed);
 
-                if (plugShowDialog.Count > 0)
+                if (failedPlugins.Count > 0)
                     MessageBox.Show(
-                        plugShowDialog.Count == pluginsToInstall.Count
+                        failedPlugins.Count == pluginsToInstall.Count
                             ? Language.GetItem("msg50")
                             : Language.GetItem("msg50") + Environment.NewLine +
-                              string.Join(Environment.NewLine, plugShowDialog),
+                              string.Join(Environment.NewLine, failedPlugins),
                         "ModPlus", MessageBoxButton.OK, MessageBoxImage.Hand);
             }
             finally
