@@ -348,16 +348,16 @@ namespace rensaRen.UI
                            SelectedMenuItem is MenuGroup && Product.ProductFor == ProductFor.Revit;
                 });
 
-        private bool _isDragProcess;
+        private bool _isDraggingProcess;
 
         public bool IsDraggingProcess
         {
-            get => _isDragProcess;
+            get => _isDraggingProcess;
             set
             {
-                if (_isDragProcess == value)
+                if (_isDraggingProcess == value)
                     return;
-                _isDragProcess = value;
+                _isDraggingProcess = value;
                 OnPropertyChanged(nameof(IsDraggingProcess));
             }
         }
@@ -908,11 +908,11 @@ namespace rensaRen.UI
                     if (xElement.Name == "StackedPanel")
                     {
                         var stackedPanel = new StackedPanel { ParentMenuItem = menuGroup };
-                        foreach (var ssXElement in xElement.Elements("Function"))
+                        foreach (var functionXElement in xElement.Elements("Function"))
                         {
                             if (stackedPanel.Items.Count == 3)
                                 break;
-                            var name = ssXElement.Attribute("Name")?.Value;
+                            var name = functionXElement.Attribute("Name")?.Value;
                             var plugin = product.NotInMenuPlugins.FirstOrDefault(p => p.Name == name);
                             if (plugin != null)
                             {
