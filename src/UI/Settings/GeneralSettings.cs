@@ -19,11 +19,11 @@ namespace rensaRen.UI.Settings
             _languageOnLoad = RegistryUtils.GetValue("CurrentLanguage");
 
             Themes = GetThemes().ToList();
-            var vm = new ListCollectionView(Themes
+            var view = new ListCollectionView(Themes
                 .OrderBy(t => t.IsDark)
                 .ThenBy(t => t.DisplayName).ToList());
-            vm.GroupDescriptions.Add(new PropertyGroupDescription("IsDark"));
-            ThemesView = vm;
+            view.GroupDescriptions.Add(new PropertyGroupDescription("IsDark"));
+            ThemesView = view;
         }
 
         public List<Theme> Themes { get; }
