@@ -32,8 +32,8 @@ namespace rensaRen.Xaml
         /// </summary>
         private async void LoadChangeStory()
         {
-            bool isHasInternetConnection = (await WebUtils.HasAllConnectionAsync(3, 2000)).Item1;
-            if (isHasInternetConnection)
+            bool hasInternetConnection = (await WebUtils.HasAllConnectionAsync(3, 2000)).Item1;
+            if (hasInternetConnection)
             {
                 LbChangeStory.Visibility = Visibility.Visible;
                 TbNoInternet.Visibility = Visibility.Collapsed;
