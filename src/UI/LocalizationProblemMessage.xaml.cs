@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.Globalization;
 using System.Linq;
 using System.Windows;
-using Language = rensaRen.Language;
 
 namespace rensaRen.UI
 {
