@@ -180,10 +180,10 @@ namespace GongSolutions.Wpf.DragDrop
             _adorner = null;
         }
 
-        /// <summary>The nearest item container above <paramref name="d"/>, up to <paramref name="root"/>.</summary>
         private static DependencyObject GetParent(DependencyObject d) =>
             d is Visual or Visual3D ? VisualTreeHelper.GetParent(d) : LogicalTreeHelper.GetParent(d);
 
+        /// <summary>The nearest item container above <paramref name="d"/>, up to <paramref name="root"/>.</summary>
         internal static FrameworkElement FindContainer(DependencyObject d, DependencyObject root)
         {
             for (; d != null && d != root; d = GetParent(d))
