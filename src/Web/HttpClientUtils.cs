@@ -69,7 +69,7 @@ namespace rensaRen.Web
         /// </summary>
         public static async Task HandleErrorAsync(this HttpResponseMessage response)
         {
-            if (response == null || (int)response.StatusCode < (int)HttpStatusCode.BadRequest)
+            if (response == null || (int)response.StatusCode < 400)
                 return;
 
             var statusCode = (int)response.StatusCode;
